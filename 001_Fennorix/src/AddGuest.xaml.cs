@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Xamarin.Forms;
-using Fennorix.Extensions;
 using Fennorix.Model.DataObjects;
 using Fennorix.Controls;
 using Fennorix.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
-using Fennorix.Extensions;
 using Fennorix.Model.DataObjects;
 using Xamarin.Forms;
 using System.Collections.Generic;

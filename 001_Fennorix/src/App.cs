@@ -17,7 +17,6 @@ using System.Windows.Input;
 using XamSvg;
 using XamSvg.Shared;
 using XamSvg.XamForms;
-using XLabs.Forms.Mvvm;
 
 using Acr.UserDialogs;
 using Plugin;
@@ -32,7 +31,6 @@ using Fennorix.Model;
 using Fennorix.Model.DataObjects;
 using Fennorix.Pages;
 using Fennorix.Pages.MenuPages;
-using Fennorix.Pages.MenuPages.Settings;
 using Fennorix.Pages.Slides;
 using Fennorix.Services;
 using Fennorix.Styles;

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using System;
 using System.Threading.Tasks;
-using Fennorix.Extensions;
 using System.Linq;
 using Fennorix.Model.DataObjects;
 using Fennorix.Controls;

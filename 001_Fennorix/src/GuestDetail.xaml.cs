@@ -8,7 +8,7 @@ using Xamarin.Forms;
 using Acr.UserDialogs;
 using Xamarin.Forms.Xaml;
 using Newtonsoft.Json;
-using Fennorix.Extensions;
+using Fennorix.Pages.MenuPages;
 using Fennorix.Controls;
 using Fennorix.Services;
 using System.IO;

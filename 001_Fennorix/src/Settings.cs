@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Fennorix.Model.DataObjects;
 using System;
 using System.Collections.Generic;
 using System.Linq;

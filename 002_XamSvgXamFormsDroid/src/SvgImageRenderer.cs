@@ -344,10 +344,10 @@ namespace XamSvg.XamForms.Droid
           menuItem.SetShowAsAction(ShowAsAction.Always);
         }
 
-        var fIsEnabled = typeof(XFormsMenuItem).GetProperty("IsEnabled", BindingFlags.GetField | BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tb);
+        var fIsEnabled = typeof(XFormsMenuItem).GetProperty("IsEnabled", BindingFlags.GetField | BindingFlags.Instance | BindingFlags.Public).GetValue(tb);
 
         // Activate is not publicly exposed, so it is invoked through reflection.
-        var fActivate = tb.GetType().GetMethod("Activate", BindingFlags.NonPublic | BindingFlags.Instance);
+        var fActivate = typeof(IMenuItemController).GetMethod("Activate");
 
         menuItem.SetEnabled((bool)fIsEnabled);
         // Each listener captures its own tb, so a click activates the matching toolbar item.

@@ -4,7 +4,7 @@ using Acr.DeviceInfo;
 using Acr.UserDialogs;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json.Linq;
-using Fennorix.Helpers.HttpHelpers;
+using Fennorix.Pages.MenuPages;
 using Fennorix.Model.DataObjects;
 using Fennorix.Services;
 using Setting = Fennorix.Model.DataObjects.Setting;

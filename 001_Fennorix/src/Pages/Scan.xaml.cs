@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using Newtonsoft.Json;
-using Fennorix.Helpers;
 using Fennorix.Model.DataObjects;
 using Fennorix.Pages.MenuPages;
 using Fennorix.Services;

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Fennorix.Model.DataObjects;
 using Fennorix.Pages;
-using Fennorix.Resx;
-using Services;
 using Acr.DeviceInfo;
 using Acr.UserDialogs;
 using Microsoft.WindowsAzure.MobileServices;

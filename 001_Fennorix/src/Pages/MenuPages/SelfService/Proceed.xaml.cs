@@ -1,13 +1,8 @@
-using Fennorix.ViewModels;
-using Fennorix.ViewModels.Ser;
-using Fennorix.Models;
 using System;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Runtime.CompilerServices;
-using Fennorix.Retainer;
-using static Fennorix.ViewModels.BaseViewModel;
 using XamSvg;
 using Acr.UserDialogs;
 using Newtonsoft.Json;
