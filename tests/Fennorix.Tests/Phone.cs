@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using Fennorix.Host;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Fennorix.Tests
+{
+    [CollectionDefinition("app", DisableParallelization = true)]
+    public class AppCollection
+    {
+    }
+
+    /// <summary>
+    /// The phone host shared by every test; each test starts a fresh app in a data folder of its own.
+    /// </summary>
+    public static class Phone
+    {
+        public static PhoneHost Host;
+        public static UserSide User => Host.User;
+
+        public static App Start(string endpoint = "http://127.0.0.1:9", Action<string> prepare = null)
+        {
+            Constants.Endpoint = endpoint;
+            Constants.SyncInterval = 3600;
+            Constants.HeartbeatInterval = 3600;
+            Constants.MessageCheckInterval = 3600;
+            var folder = Path.Combine(Path.GetTempPath(), "fennorix-tests", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            prepare?.Invoke(folder);
+            Host = PhoneHost.Boot(folder);
+            User.ClearShown();
+            return Host.StartApp();
+        }
+
+        public static T Find<T>(this Page page, string name) where T : Element => User.Run(() => page.FindByName<T>(name));
+
+        public static void Type(this Page page, string name, string text) => User.Run(() => page.FindByName<InputView>(name).Text = text);
+
+        /// <summary>Presses the button with this name or text on the page.</summary>
+        public static void Press(this Page page, string nameOrText) => User.Run(() =>
+        {
+            var button = page.FindByName<Button>(nameOrText) ?? Buttons(page).First(x => x.Text == nameOrText);
+            ((IButtonController)button).SendPressed();
+            button.SendClicked();
+            ((IButtonController)button).SendReleased();
+        });
+
+        static System.Collections.Generic.IEnumerable<Button> Buttons(Element element) =>
+            ((IElementController)element).LogicalChildren.SelectMany(x => (x is Button b ? new[] { b } : new Button[0]).Concat(Buttons(x)));
+
+        public static Dialog WaitForDialog(string kind, int seconds = 15)
+        {
+            Dialog dialog = null;
+            Assert.True(User.WaitFor(() => (dialog = User.LastShown(kind)) != null, seconds), "no " + kind + " shown");
+            return dialog;
+        }
+    }
+}
