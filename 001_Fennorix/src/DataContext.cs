@@ -351,7 +351,7 @@ namespace Fennorix
                         " FROM Attendee WHERE";
                 }
 
-                if (searchFlags == SearchFlags.All)
+                if (searchFlags == SearchFlags.Admitted)
                 {
                     query += " Admitted IS NOT NULL AND";
                 }

@@ -136,7 +136,10 @@ namespace Fennorix.Host
             var top = TopPage();
             if (top != shownPage)
             {
+                // As the platform does, the page leaving the screen disappears and the one shown appears.
+                ((IPageController)shownPage)?.SendDisappearing();
                 shownPage = top;
+                ((IPageController)top)?.SendAppearing();
                 PageShown?.Invoke(top);
             }
         }

@@ -118,7 +118,7 @@ namespace Fennorix.Host
         public void Run(Action action) => host.Main.Send(_ => action(), null);
 
         /// <summary>Starts async work on the main thread and waits for it.</summary>
-        public T Run<T>(Func<Task<T>> func, int seconds = 30)
+        public T Await<T>(Func<Task<T>> func, int seconds = 30)
         {
             var task = Run(func);
             if (!task.Wait(TimeSpan.FromSeconds(seconds)))
@@ -126,7 +126,7 @@ namespace Fennorix.Host
             return task.Result;
         }
 
-        public void Run(Func<Task> func, int seconds = 30) => Run(async () => { await func(); return true; }, seconds);
+        public void Await(Func<Task> func, int seconds = 30) => Await(async () => { await func(); return true; }, seconds);
 
         public Page CurrentPage => Run(() => host.TopPage());
 

@@ -26,12 +26,35 @@ namespace Fennorix.Tests
             Constants.SyncInterval = 3600;
             Constants.HeartbeatInterval = 3600;
             Constants.MessageCheckInterval = 3600;
+            if (Host != null)
+                User.Run(() =>
+                {
+                    // A new app on a phone is a new process: the last app's pages stop listening.
+                    App.UnsubscribeToBarcodeScanned();
+                    App.UnsubscribeToSyncUpdate();
+                    App.CleanupSubscriptionLists();
+                    QueryExtensionHandler.UnsubscribeToProgressUpdate();
+                });
             var folder = Path.Combine(Path.GetTempPath(), "fennorix-tests", Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);
             Host = PhoneHost.Boot(folder);
             User.ClearShown();
             return Host.StartApp();
+        }
+
+        /// <summary>Signs in as the demo account from the start and waits for the Menu.</summary>
+        public static Pages.Menu DemoSignIn()
+        {
+            Start();
+            User.WaitForPage<Pages.Slides.Signup>().Press("btnSignin");
+            var signin = User.WaitForPage<Pages.Signin>();
+            signin.Type("textEmail", "demo@demo.com");
+            User.Answer("Demo Event");
+            signin.Press("Sign in");
+            if (!User.WaitFor(() => Host.TopPage() is Pages.Scan, 30))
+                throw new Exception("DBG " + Host.TopPage() + "\n" + string.Join("\n", User.Shown) + "\n" + string.Join("\n", Host.Errors));
+            return (Pages.Menu)App.Menu;
         }
 
         public static T Find<T>(this Page page, string name) where T : Element => User.Run(() => page.FindByName<T>(name));
@@ -49,6 +72,19 @@ namespace Fennorix.Tests
 
         static System.Collections.Generic.IEnumerable<Button> Buttons(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(x => (x is Button b ? new[] { b } : new Button[0]).Concat(Buttons(x)));
+
+        /// <summary>Polls from the test thread, for checks that wait on the app themselves.</summary>
+        public static bool Eventually(Func<bool> condition, int seconds = 15)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                if (condition())
+                    return true;
+                System.Threading.Thread.Sleep(100);
+            }
+            return false;
+        }
 
         public static Dialog WaitForDialog(string kind, int seconds = 15)
         {
