@@ -59,6 +59,17 @@ namespace Fennorix.Host
             lock (shown) shown.Clear();
         }
 
+        /// <summary>Forgets every dialog shown, waiting or answered in advance.</summary>
+        public void Reset()
+        {
+            lock (shown)
+            {
+                shown.Clear();
+                waiting.Clear();
+                answers.Clear();
+            }
+        }
+
         public Dialog LastShown(string kind = null) => Shown.LastOrDefault(x => kind == null || x.Kind == kind);
 
         /// <summary>

@@ -98,13 +98,16 @@ namespace Fennorix.Tests
             var detail = Phone.User.WaitForPage<GuestDetail>();
             Attendee Stored() => Guests("SELECT * FROM Attendee WHERE FirstName = 'Carl'").Single();
 
+            Assert.True(Phone.User.WaitFor(() => detail.FindByName<Button>("buttonCheckToggle").IsEnabled));
             detail.Press("buttonCheckToggle");
             Assert.True(Phone.Eventually(() => Stored().Admitted != null && Stored().History.Contains("Attendee checked in")));
 
+            Assert.True(Phone.User.WaitFor(() => detail.FindByName<Button>("buttonCheckToggle").IsEnabled));
             detail.Press("buttonCheckToggle");
             Assert.True(Phone.Eventually(() => Stored().Discharged != null));
 
             Phone.User.Answer(true);
+            Assert.True(Phone.User.WaitFor(() => detail.FindByName<Button>("buttonCheckToggle").IsEnabled));
             detail.Press("buttonCheckToggle");
             Assert.True(Phone.Eventually(() => Stored().Discharged == null && Stored().Admitted != null));
             Assert.Equal("confirm", Phone.User.LastShown().Kind);

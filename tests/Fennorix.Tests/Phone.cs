@@ -39,7 +39,7 @@ namespace Fennorix.Tests
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);
             Host = PhoneHost.Boot(folder);
-            User.ClearShown();
+            User.Reset();
             return Host.StartApp();
         }
 
@@ -53,7 +53,7 @@ namespace Fennorix.Tests
             User.Answer("Demo Event");
             signin.Press("Sign in");
             if (!User.WaitFor(() => Host.TopPage() is Pages.Scan, 30))
-                throw new Exception("DBG " + Host.TopPage() + "\n" + string.Join("\n", User.Shown) + "\n" + string.Join("\n", Host.Errors));
+                throw new Exception("Demo sign-in did not reach the Menu: " + Host.TopPage() + "\n" + string.Join("\n", User.Shown) + "\n" + string.Join("\n", Host.Errors));
             return (Pages.Menu)App.Menu;
         }
 
