@@ -658,6 +658,8 @@ namespace Fennorix
                 // rebuild tag list
                 RebuildTagList();
 
+                EventRaiser.RaiseDownloadCompleted();
+
                 queryID = null;
             }
             catch (MobileServicePreconditionFailedException et)
