@@ -35,6 +35,11 @@ namespace Fennorix
 
                 AccessToken = JObject.Parse(body).Value<string>("authenticationToken");
                 Username = username;
+
+                // Kept with the settings, where Signin reconstitutes the session from on the next start.
+                App.Settings.Current.Username = Username;
+                App.Settings.Current.AccessToken = AccessToken;
+                App.Settings.Save();
             }
         }
 

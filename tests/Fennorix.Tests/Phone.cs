@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Fennorix.Host;
 using Xamarin.Forms;
 using Xunit;
@@ -26,6 +27,11 @@ namespace Fennorix.Tests
             Constants.SyncInterval = 3600;
             Constants.HeartbeatInterval = 3600;
             Constants.MessageCheckInterval = 3600;
+            // A fresh process starts with no handlers on the app's static events and no session.
+            foreach (var type in new[] { typeof(App), typeof(EventRaiser), typeof(QueryExtensionHandler) })
+                foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(x => typeof(Delegate).IsAssignableFrom(x.FieldType)))
+                    field.SetValue(null, null);
+            App.IsActiveSession = App.IsSignedOut = false;
             var folder = Path.Combine(Path.GetTempPath(), "fennorix-tests", Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);
