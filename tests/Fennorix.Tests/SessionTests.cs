@@ -6,47 +6,15 @@ using Fennorix.Pages;
 using Fennorix.Pages.Slides;
 using Fennorix.Server;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
 
 namespace Fennorix.Tests
 {
     [Collection("app")]
-    public class SessionTests : IDisposable
+    public class SessionTests : ServerTest
     {
-        readonly RunningServer server = ServerHost.Start(ServerHost.DefaultSeedFile, Path.Combine(Path.GetTempPath(), "fennorix-tests", Guid.NewGuid() + ".json"));
-
-        public void Dispose() => server.Stop();
-
-        /// <summary>Starts the app (on the phone files of an earlier start, if given) and opens Signin.</summary>
-        Signin OpenSignin(string folder = null)
-        {
-            Phone.Start(server.BaseAddress, f => { if (folder != null) foreach (var file in Directory.GetFiles(folder)) File.Copy(file, Path.Combine(f, Path.GetFileName(file))); });
-            Phone.User.WaitForPage<Signup>().Press("btnSignin");
-            return Phone.User.WaitForPage<Signin>();
-        }
-
-        void SignIn(Signin signin, string password = "secret1")
-        {
-            Phone.User.ClearShown();
-            signin.Type("textEmail", "anna@example.com");
-            signin.Type("textPassword", password);
-            signin.Press("Sign in");
-        }
-
-
-        Guid EventId => server.Store.GetEvents("anna@example.com").First(x => x.Active).Id;
-
-        static string Barcode(string password, Guid eventId, DateTime expires) =>
-            AsyncHelpers.Base64Encode(AsyncHelpers.EncryptDecrypt(JsonConvert.SerializeObject(new { u = "anna@example.com", p = AsyncHelpers.Base64Encode(password), e = eventId.ToString(), t = expires.ToString("o") }), 1436));
-
-        void ScanIn()
-        {
-            OpenSignin();
-            Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5)));
-            Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>(20));
-        }
-
         [Fact]
         public void B1_SigninListsEventsAndDownloadsThePickedOne()
         {
@@ -145,6 +113,72 @@ namespace Fennorix.Tests
             Assert.Equal(("anna@example.com", token, "Fennorix Launch Night"), (App.UserManager.Username, App.UserManager.AccessToken, App.DataContext.CurrentEvent.Title));
             Assert.False(App.DataContext.CurrentEvent.TagsList.First(x => x.Name == "VIP").IsSelected);
             Assert.Equal(7, Phone.User.Run(() => App.DataContext.GetAttendeesCountAsync(), 10));
+        }
+        [Fact]
+        public void B6_SignoutWarnsOfPendingChangesAsksForYesAndHonoursRestrictSignout()
+        {
+            ScanIn();
+            var more = Tab<More>();
+            var message = Control("restrict_signout");
+            Sync();
+            Toolbar(more, "Sign out");
+            Assert.Equal("Disabled", Phone.WaitForDialog("alert").Title);
+
+            server.Store.UpdateRow("Message", message, new JObject { ["Content"] = "restrict_signout secret" });
+            Sync();
+            Phone.User.ClearShown();
+            Phone.User.Answer("wrong");
+            Toolbar(more, "Sign out");
+            Assert.Equal("Incorrect", Phone.WaitForDialog("alert").Title);
+
+            server.Store.UpdateRow("Message", message, new JObject { ["IsEnabled"] = false });
+            Sync();
+            CheckIn("100001");
+            Phone.User.Answer(false);
+            Toolbar(more, "Sign out");
+            Assert.Equal("Outstanding changes!", Phone.WaitForDialog("confirm").Title);
+            Phone.User.Answer(true);
+            Phone.User.Answer("YES");
+            Toolbar(more, "Sign out");
+            Assert.IsType<Signin>(Phone.User.WaitForPage<Signin>());
+            Assert.False(Phone.Host.Files.FileExists(Constants.EventDataPath));
+        }
+
+        [Fact]
+        public void B7_SwitchEventRefusesTheSameEventConfirmsPendingChangesAndDownloads()
+        {
+            var second = server.Store.AddEvent("anna@example.com", "Second Night", true, DateTime.UtcNow, DateTime.UtcNow.AddDays(2)).Id;
+            server.Store.InsertRow("Attendee", new JObject { ["EventId"] = second.ToString(), ["FirstName"] = "Zoe", ["Barcode"] = "200001" });
+            ScanIn();
+            CheckIn("100001");
+            Tab<More>().Press("Switch event");
+            var listing = Phone.User.WaitForPage<EventListing>();
+            var events = listing.Find<ListView>("eventsList");
+            Phone.User.Run(() => events.SelectedItem = events.ItemsSource.Cast<Event>().First(x => x.Id == EventId));
+            Assert.Equal("You are already signed into this event", Phone.WaitForDialog("alert").Message);
+
+            Phone.User.Answer(true);
+            Phone.User.Answer(true);
+            Phone.User.Run(() => events.SelectedItem = events.ItemsSource.Cast<Event>().First(x => x.Id == second));
+            Assert.True(Phone.User.WaitFor(() => Phone.User.Shown.Count(x => x.Kind == "confirm") == 2 && Phone.Host.TopPage() is Scan, 20));
+            Assert.Contains("You have 1 syncs pending", Phone.User.LastShown("confirm").Message);
+            Assert.Equal("Second Night", App.DataContext.CurrentEvent.Title);
+            Assert.Equal("Zoe", Phone.User.Run(() => App.DataContext.GetAttendeeByBarcode("200001"), 10).FirstName);
+        }
+
+        [Fact]
+        public void B8_RefusedTokenAsksForUsernameAndPasswordThenRetries()
+        {
+            ScanIn();
+            CheckIn("100001");
+            server.Store.ExpireTokens("anna@example.com");
+            Phone.User.Answer("anna@example.com");
+            Phone.User.Answer("secret1");
+            Sync();
+
+            Assert.Equal(new[] { "Please enter username", "Please enter password for anna@example.com" }, Phone.User.Shown.Where(x => x.Kind == "prompt").Select(x => x.Message));
+            Assert.Equal("anna@example.com", server.Store.Authenticate(App.UserManager.AccessToken));
+            Assert.NotNull(server.Store.FindGuestByBarcode("100001")["Admitted"]?.Value<DateTime?>());
         }
     }
 }
