@@ -54,7 +54,8 @@ namespace Fennorix.Tests
             return (Scan)Phone.User.CurrentPage;
         }
 
-        protected static T Tab<T>() where T : Page => App.Menu.Children.OfType<T>().First();
+        /// <summary>Taps the Menu tab of this page.</summary>
+        protected static T Tab<T>() where T : Page => Phone.User.Run(() => (T)(App.Menu.CurrentPage = App.Menu.Children.OfType<T>().First()));
 
         protected static void Toolbar(Page page, string text) => Phone.User.Run(() => ((IMenuItemController)page.ToolbarItems.First(x => x.Text == text)).Activate());
 
