@@ -37,6 +37,7 @@ namespace Fennorix.Tests
             SignIn(OpenSignin());
             Assert.Equal("No events found", Phone.WaitForDialog("alert").Title);
         }
+
         [Fact]
         public void A2_SignupCreatesTheAccountAndDownloadsItsDemoEvent()
         {
@@ -114,6 +115,7 @@ namespace Fennorix.Tests
             Assert.False(App.DataContext.CurrentEvent.TagsList.First(x => x.Name == "VIP").IsSelected);
             Assert.Equal(7, Phone.User.Run(() => App.DataContext.GetAttendeesCountAsync(), 10));
         }
+
         [Fact]
         public void B6_SignoutWarnsOfPendingChangesAsksForYesAndHonoursRestrictSignout()
         {
