@@ -9,9 +9,8 @@ using Xunit;
 
 namespace Fennorix.Tests
 {
-    /// <summary>The guest list's jobs on the seed event of stubs/Server.</summary>
-    [Collection("app")]
-    public class GuestlistTests : ServerTest
+    /// <summary>A server test that works on the guest list and the pages it opens.</summary>
+    public abstract class GuestlistTest : ServerTest
     {
         internal static IEnumerable<Element> All(Element element) => new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(All));
 
@@ -38,6 +37,12 @@ namespace Fennorix.Tests
             ((ITemplatedItemsView<Cell>)list).TemplatedItems.OfType<ViewCell>().Where(x => item(x.BindingContext)).SelectMany(x => All(x.View)).OfType<T>().First(x => which == null || which(x)));
 
         internal static void Back(Page page) => Phone.User.Run(() => { page.Navigation.PopAsync(); });
+    }
+
+    /// <summary>The guest list's jobs on the seed event of stubs/Server.</summary>
+    [Collection("app")]
+    public class GuestlistTests : GuestlistTest
+    {
 
         [Fact]
         public void D3_PullToRefreshShowsGuestsSyncedSinceTheListLoaded()
