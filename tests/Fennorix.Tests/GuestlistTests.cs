@@ -45,6 +45,38 @@ namespace Fennorix.Tests
     {
 
         [Fact]
+        public void D1_SearchesNotesAndEmailsWantsTwoCharactersAndCapsTheList()
+        {
+            var guestlist = OpenGuestlist();
+            Phone.User.Run(() =>
+            {
+                App.Settings.Update("AdditionalInfoSearch", true);
+                App.Settings.Update("EmailSearch", true);
+                App.Settings.Update("ShowAllGuests", false);
+            });
+            bool Lists(string search, params string[] names)
+            {
+                guestlist.Type("searchBar", search);
+                return Phone.User.WaitFor(() => Listed(guestlist).SequenceEqual(names) && guestlist.FindByName<ListView>("listGuestList").IsVisible);
+            }
+            Assert.True(Lists("near the stage", "Samuel Okafor"));
+            Assert.True(Lists("grace.l", "Grace Liu"));
+
+            guestlist.Type("searchBar", "g");
+            Assert.True(Phone.User.WaitFor(() => guestlist.FindByName<Label>("labelStatus").Text == "Enter at least 2 characters" && !guestlist.FindByName<ListView>("listGuestList").IsVisible));
+
+            Constants.MaxGuestListSize = 2;
+            try
+            {
+                Assert.True(Lists("ma", "Chloe Martin", "Maria Rossi", "Search above for more results"));
+            }
+            finally
+            {
+                Constants.MaxGuestListSize = 100;
+            }
+        }
+
+        [Fact]
         public void D3_PullToRefreshShowsGuestsSyncedSinceTheListLoaded()
         {
             var guestlist = OpenGuestlist();
@@ -166,8 +198,8 @@ namespace Fennorix.Tests
             Tap("Bar", "−", "Bar 1");
 
             Sync();
-            var rows = server.Store.GetRows("Tallies").Select(x => x["Name"] + " " + x["Status"]).ToList();
-            Assert.Equal(new[] { "Bar removed", "Cloakroom added", "Cloakroom added", "Cloakroom header" }, rows.Where(x => !x.StartsWith("Bar added") && x != "Bar header").OrderBy(x => x));
+            var added = server.Store.GetRows("Tallies").Where(x => !((string)x["id"]).StartsWith("b0000000")).Select(x => x["Name"] + " " + x["Status"]);
+            Assert.Equal(new[] { "Bar removed", "Cloakroom added", "Cloakroom added", "Cloakroom header" }, added.OrderBy(x => x));
         }
 
         [Fact]
