@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Linq;
 using Fennorix.Model.DataObjects;
 using Fennorix.Pages;
@@ -88,6 +91,113 @@ namespace Fennorix.Tests
             var alert = Phone.WaitForDialog("alert");
             Assert.Equal(("Results", "No match found nobody"), (alert.Title, alert.Message));
             Assert.True(Phone.Eventually(() => Local("100002").Admitted != null && Local("100008").Admitted != null));
+        }
+
+        [Fact]
+        public void C4_CheckInRulesRefuseOverrideAndAdmit()
+        {
+            var scan = ScanIn();
+            void ScanShows(string barcode, string text)
+            {
+                Phone.User.Scan(barcode);
+                Assert.True(Shows(scan, text), Status(scan));
+            }
+            void Setting(string name, bool on) => Phone.User.Run(() => App.Settings.Update(name, on));
+
+            ScanShows("100001", "Oliver Bennett\nChecked in at");
+            Assert.True(Phone.Eventually(() => Local("100001").Admitted != null));
+            ScanShows("100001", "Barcode 100001 already checked in at");
+            Assert.Equal("res:images.fail", scan.Find<SvgImage>("imageStatus").Svg);
+            ScanShows("100005", "BLOCKED on ");
+            Assert.EndsWith("Henrik Larsen\nTicket cancelled", Status(scan));
+            Assert.Equal("res:images.warning", scan.Find<SvgImage>("imageStatus").Svg);
+
+            Phone.User.Answer(false);
+            Phone.User.Scan("100006");
+            Assert.Equal("Override and check-in?", Phone.WaitForDialog("confirm").Title);
+            Assert.True(Phone.Eventually(() => Local("100006").History?.Contains("Ticket date/time not valid") == true));
+            Assert.Null(Local("100006").Admitted);
+            Phone.User.Answer(true);
+            ScanShows("100006", "Aisha Khan\nChecked in at");
+            Assert.True(Phone.Eventually(() => Local("100006").History.Contains("Overriding and checking in guest")));
+
+            ScanShows("http://fennorix-test-barcode.uri", "Test barcode scanned successfully");
+            ScanShows("100007", "Tom Walsh\nChecked in group of 4 at");
+            Assert.True(Phone.Eventually(() => Local("100007").AdmittedPlusOnes == 3));
+
+            Setting("ScanPrompt", true);
+            Phone.User.ClearShown();
+            Phone.User.Answer(false);
+            Phone.User.Scan("100003");
+            Assert.Equal(("Check-in guest?", "Speaker: seat near the stage"), (Phone.WaitForDialog("confirm").Title, Phone.User.LastShown("confirm").Message));
+            Assert.True(Shows(scan, "Ready to scan"));
+            Phone.User.Answer(true);
+            ScanShows("100003", "Samuel Okafor\nChecked in at");
+            Setting("ScanPrompt", false);
+
+            Setting("RepeatScan", true);
+            ScanShows("100001", "Oliver Bennett\nChecked in at");
+            Setting("RepeatScan", false);
+
+            Setting("CheckoutMode", true);
+            ScanShows("100002", "Barcode 100002 hasn't checked in yet");
+            ScanShows("100001", "Oliver Bennett\nChecked out at");
+            Assert.True(Phone.Eventually(() => Local("100001").Discharged != null));
+            ScanShows("100001", "Barcode 100001 already checked out at");
+            Assert.Null(Local("100003").Discharged);
+            Assert.Null(Local("100002").Admitted);
+        }
+
+        [Fact]
+        public void C4_CheckInAddsLocationAndTaggingTagsPostsTheWebhookAndValidatesThePhoto()
+        {
+            server.Store.InsertRow("Attendee", new JObject { ["EventId"] = EventId.ToString(), ["FirstName"] = "Ivy", ["LastName"] = "Stone", ["Barcode"] = "300001",
+                ["Image"] = Convert.ToBase64String(new byte[] { 137, 80, 78, 71 }) });
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var hook = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/hook/";
+            port.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add(hook);
+            listener.Start();
+            var posted = listener.GetContextAsync();
+            var scan = ScanIn();
+
+            var more = Tab<More>();
+            Toolbar(more, "Console");
+            var console = Phone.User.WaitForPage<DeveloperConsole>();
+            foreach (var command in new[] { "settag GATE 1", "wh " + hook })
+            {
+                console.Type("textConsole", command);
+                console.Press("Go");
+            }
+            Phone.User.Run(() => console.Navigation.PopAsync());
+            Phone.User.WaitForPage<More>().Press("Add tags when guests are scanned");
+            var tagging = Phone.User.WaitForPage<TaggingMode>();
+            Phone.User.Run(() =>
+            {
+                var list = (ITemplatedItemsView<Cell>)tagging.FindByName<ListView>("listTaggingMode");
+                var press = list.TemplatedItems.Cast<ViewCell>().Single(x => ((Tag)x.BindingContext).Name == "Press");
+                ((Grid)press.View).Children.OfType<Switch>().Single().IsToggled = true;
+            });
+            Assert.Contains("\"Name\":\"Press\",\"IsSelected\":true,\"IsUsedInTaggingMode\":true", Phone.Host.Files.LoadText(Constants.TagListDataPath));
+            Phone.User.Run(() => tagging.Navigation.PopAsync());
+
+            Phone.User.Scan("300001");
+            var validate = Phone.User.WaitForPage<ValidateImage>();
+            Assert.Equal("Ivy Stone", validate.Find<Label>("labelName").Text);
+            validate.Press("Cancel");
+            Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>());
+            Phone.User.Scan("300001");
+            Phone.User.WaitForPage<ValidateImage>().Press("Confirm");
+
+            var context = Phone.User.Await(() => posted, 10);
+            var body = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+            context.Response.Close();
+            Assert.True(Shows(scan, "Ivy Stone\nChecked in at"));
+            Assert.True(Phone.Eventually(() => Local("300001").Tags == "GATE 1, Press, "));
+            Assert.Equal(("300001", "Ivy", "GATE 1, Press, "), ((string)body["attendeeBarcode"], (string)body["firstName"], (string)body["attendeeTags"]));
+            Assert.NotNull((DateTime?)body["dateTimeAdmitted"]);
         }
     }
 }
