@@ -199,5 +199,44 @@ namespace Fennorix.Tests
             Assert.Equal(("300001", "Ivy", "GATE 1, Press, "), ((string)body["attendeeBarcode"], (string)body["firstName"], (string)body["attendeeTags"]));
             Assert.NotNull((DateTime?)body["dateTimeAdmitted"]);
         }
+
+        [Fact]
+        public void C5_ListBuilderCreatesAndAdmitsTheScannedGuest()
+        {
+            var scan = ScanIn();
+            Phone.User.Run(() => App.Settings.Update("ManifestMode", true));
+            var data = new JObject { ["Kind"] = "fennorix_c", ["FirstName"] = AsyncHelpers.Base64Encode("JANE"), ["LastName"] = AsyncHelpers.Base64Encode("van doe"),
+                ["OtherNames"] = AsyncHelpers.Base64Encode("jd"), ["Email"] = AsyncHelpers.Base64Encode("jane@example.com"),
+                ["AdditionalInfo"] = AsyncHelpers.Base64Encode("Row 3"), ["Tags"] = "Press", ["Barcode"] = "400001" };
+
+            Phone.User.Scan(data.ToString(Newtonsoft.Json.Formatting.None));
+
+            Assert.Equal("Guest added!", Phone.WaitForDialog("alert").Message);
+            var jane = Local("400001");
+            Assert.Equal(("Jane", "Van Doe", "Jd", "jane@example.com", "Row 3", "Press, "), (jane.FirstName, jane.LastName, jane.OtherNames, jane.Email, jane.AdditionalInfo, jane.Tags));
+            Assert.NotNull(jane.Admitted);
+            Assert.Equal("anna@example.com", jane.CreatedBy);
+            Sync();
+            Assert.Equal("Jane", (string)server.Store.FindGuestByBarcode("400001")["FirstName"]);
+            Assert.NotEqual(JTokenType.Null, server.Store.FindGuestByBarcode("400001")["Admitted"].Type);
+        }
+
+        [Fact]
+        public void C6_BarcodeMappingLetsALongerScanMatchItsSubBarcode()
+        {
+            var scan = ScanIn();
+            Phone.User.Scan("XX100004YYYY");
+            Assert.True(Shows(scan, "No match found XX100004YYYY"));
+
+            Toolbar(Tab<More>(), "Console");
+            var console = Phone.User.WaitForPage<DeveloperConsole>();
+            console.Type("textConsole", "bmap Gate 2 6");
+            console.Press("Go");
+            Phone.User.Run(() => console.Navigation.PopAsync());
+            Phone.User.Scan("XX100004YYYY");
+
+            Assert.True(Shows(scan, "Maria Rossi\nChecked in at"));
+            Assert.True(Phone.Eventually(() => Local("100004").Admitted != null));
+        }
     }
 }

@@ -334,8 +334,8 @@ namespace Fennorix.Pages
         }
 
         /// <summary>
-        /// Resets the status to ready and then looks the code up. Zero matches go to
-        /// ProcessAttendee(null), which shows "no match". One match is processed directly. Several
+        /// Resets the status to ready and then looks the code up. Zero matches are tried again through
+        /// the barcode mappings; still none shows "no match". One match is processed directly. Several
         /// matches open a picker that looks the chosen attendee up again by id.
         /// </summary>
         async Task FindBarcodeIfList(string barcode)
@@ -366,7 +366,7 @@ namespace Fennorix.Pages
 
             if (attendees.Count == 0)
             {
-                await ProcessAttendee(null);
+                await FindAttendeeWithBarcode(barcode);
             }
             else if (attendees.Count == 1)
             {
