@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Linq;
 using Fennorix.Model.DataObjects;
 using Fennorix.Pages;
 using Fennorix.Pages.MenuPages;
@@ -148,6 +148,13 @@ namespace Fennorix.Tests
             Assert.Null(Local("100002").Admitted);
         }
 
+        /// <summary>Flips the switch of a tag's row in a page's tag list.</summary>
+        static void ToggleTag(Page page, string list, string tag, bool on) => Phone.User.Run(() =>
+        {
+            var row = ((ITemplatedItemsView<Cell>)page.FindByName<ListView>(list)).TemplatedItems.Cast<ViewCell>().Single(x => ((Tag)x.BindingContext).Name == tag);
+            ((Grid)row.View).Children.OfType<Switch>().Single().IsToggled = on;
+        });
+
         [Fact]
         public void C4_CheckInAddsLocationAndTaggingTagsPostsTheWebhookAndValidatesThePhoto()
         {
@@ -174,12 +181,7 @@ namespace Fennorix.Tests
             Phone.User.Run(() => console.Navigation.PopAsync());
             Phone.User.WaitForPage<More>().Press("Add tags when guests are scanned");
             var tagging = Phone.User.WaitForPage<TaggingMode>();
-            Phone.User.Run(() =>
-            {
-                var list = (ITemplatedItemsView<Cell>)tagging.FindByName<ListView>("listTaggingMode");
-                var press = list.TemplatedItems.Cast<ViewCell>().Single(x => ((Tag)x.BindingContext).Name == "Press");
-                ((Grid)press.View).Children.OfType<Switch>().Single().IsToggled = true;
-            });
+            ToggleTag(tagging, "listTaggingMode", "Press", true);
             Assert.Contains("\"Name\":\"Press\",\"IsSelected\":true,\"IsUsedInTaggingMode\":true", Phone.Host.Files.LoadText(Constants.TagListDataPath));
             Phone.User.Run(() => tagging.Navigation.PopAsync());
 
@@ -188,6 +190,7 @@ namespace Fennorix.Tests
             Assert.Equal("Ivy Stone", validate.Find<Label>("labelName").Text);
             validate.Press("Cancel");
             Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>());
+            Assert.Null(Local("300001").Admitted);
             Phone.User.Scan("300001");
             Phone.User.WaitForPage<ValidateImage>().Press("Confirm");
 
@@ -237,6 +240,111 @@ namespace Fennorix.Tests
 
             Assert.True(Shows(scan, "Maria Rossi\nChecked in at"));
             Assert.True(Phone.Eventually(() => Local("100004").Admitted != null));
+        }
+
+        [Fact]
+        public void C7_ContinuousScanAndKioskSelfCheckinOnVision()
+        {
+            var scan = ScanIn();
+            Phone.User.Run(() => App.Settings.Update("ContinuousScan", true));
+            scan.Press("btnScan");
+            var vision = Phone.User.WaitForPage<Vision>();
+            Assert.Equal("Ready to scan", Status(vision));
+            bool Showing(string text, string image) => Phone.User.WaitFor(() => Status(vision).StartsWith(text) && vision.FindByName<SvgImage>(image).IsVisible);
+
+            Phone.User.Detect("100001");
+            Assert.True(Showing("Oliver Bennett checked in.\n\r", "ImageSuccess"));
+            Assert.True(Shows(scan, "Oliver Bennett\nChecked in at"));
+            Assert.True(Phone.Eventually(() => Local("100001").Admitted != null));
+            Phone.User.Detect("100001");
+            Assert.True(Showing("Oliver Bennett restricted\n\rTAP FOR INFO", "ImageFail"));
+            Assert.IsType<Vision>(Phone.User.CurrentPage);
+
+            var flash = vision.Find<StackLayout>("flashContainer");
+            Phone.User.Tap(flash);
+            Assert.True(Phone.Host.Utilities.FlashlightOn);
+            Assert.Equal("flashbuttonon.png", ((FileImageSource)vision.Find<Image>("flash").Source).File);
+            Phone.User.Tap(flash);
+            Assert.False(Phone.Host.Utilities.FlashlightOn);
+            Phone.User.Tap(vision.Find<Label>("labelStatus"));
+            Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>());
+
+            Phone.User.Run(() => App.Settings.Update("ContinuousScan", false));
+            Phone.User.Run(() => App.Settings.Update("SelfCheckin", true));
+            scan.Press("btnScan");
+            vision = Phone.User.WaitForPage<Vision>();
+            Assert.Equal((false, true), (vision.Find<Button>("CancelButton").IsVisible, vision.Find<Button>("AssistButton").IsVisible));
+            Phone.User.Detect("100002");
+            Assert.True(Showing("Thank you, please proceed", "ImageSuccess"));
+            Assert.True(Phone.User.WaitFor(() => Status(vision) == "Please display your ticket barcode towards the camera"));
+            Phone.User.Detect("999999");
+            Assert.True(Showing("Retry or seek assistance", "ImageFail"));
+            Assert.True(Phone.Eventually(() => Local("100002").Admitted != null));
+
+            foreach (var code in new[] { "guest", "anna@example.com" })
+            {
+                Assert.IsType<Vision>(Phone.User.WaitForPage<Vision>());
+                vision.Press("AssistButton");
+                var enterCode = Phone.User.WaitForPage<Pages.MenuPages.SelfService.EnterCode>();
+                enterCode.Type("entryCode", code);
+                enterCode.Press("Disable Self Checkin");
+            }
+            Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>());
+        }
+
+        [Fact]
+        public void C8_NfcCardChecksInAndRegisterWritesTheGuestToACardThatScansBack()
+        {
+            var nina = (string)server.Store.InsertRow("Attendee", new JObject { ["EventId"] = EventId.ToString(), ["FirstName"] = "Nina", ["LastName"] = "Park" })["id"];
+            var scan = ScanIn();
+            Phone.User.Run(() =>
+            {
+                App.Settings.Current.Store.Add(new Setting { Name = "NFCScanMode", IsEnabled = true });
+                App.Settings.Current.Store.Add(new Setting { Name = "RegistrationMode", IsEnabled = true });
+                App.Settings.Save();
+            });
+
+            var guestlist = Tab<Guestlist>();
+            var list = guestlist.Find<ListView>("listGuestList");
+            Assert.True(Phone.User.WaitFor(() => ((IEnumerable<Attendee>)list.ItemsSource).Any(x => x.Id == nina)));
+            Phone.User.Run(() => list.SelectedItem = ((IEnumerable<Attendee>)list.ItemsSource).Single(x => x.Id == nina));
+            var detail = Phone.User.WaitForPage<GuestDetail>();
+            Assert.True(Phone.User.WaitFor(() => detail.FindByName<Button>("buttonCheckToggle").Text == "Register"));
+            detail.Press("buttonCheckToggle");
+            Assert.Equal("Hold card against device", detail.Find<Button>("buttonCheckToggle").Text);
+            var card = new Model.NdefRecordModel { Id = "04A1B2C3" };
+            Phone.User.PresentCard(card);
+            Assert.Equal("Card registered", Phone.WaitForDialog("toast").Title);
+            Assert.Contains("fennorix_c", card.TagContents);
+            Assert.True(Phone.Eventually(() => Local("04A1B2C3").Id == nina));
+            Assert.IsType<Guestlist>(Phone.User.WaitForPage<Guestlist>());
+
+            Tab<Scan>();
+            Assert.Equal((true, false, true), (scan.Find<SvgImage>("nfcStatus").IsVisible, scan.Find<SvgImage>("imageStatus").IsVisible, scan.Find<Label>("btnRegister").IsVisible));
+            Phone.User.PresentCard(card);
+            Assert.True(Shows(scan, "Nina Park\nChecked in at"));
+            Phone.User.PresentCard(new Model.NdefRecordModel { Id = "0499", Payload = System.Text.Encoding.UTF8.GetBytes("100002") });
+            Assert.True(Shows(scan, "Grace Liu\nChecked in at"));
+            Assert.True(Phone.Eventually(() => Local("04A1B2C3").Admitted != null && Local("100002").Admitted != null));
+        }
+
+        [Fact]
+        public void ScanFilterLeavesTheGuestsOfADeselectedTagUnfound()
+        {
+            var scan = ScanIn();
+            Toolbar(Tab<Guestlist>(), "Filter");
+            var filter = Phone.User.WaitForPage<Filter>();
+            ToggleTag(filter, "listFilter", "VIP", false);
+            Phone.User.Run(() => filter.Navigation.PopAsync());
+
+            Phone.User.Scan("100001");
+            Assert.True(Shows(scan, "No match found 100001"));
+            Phone.User.Scan("100002");
+            Assert.True(Shows(scan, "Grace Liu\nChecked in at"));
+            Phone.User.Scan("100004");
+            Assert.True(Shows(scan, "Maria Rossi\nChecked in at"));
+            Assert.True(Phone.Eventually(() => Local("100004").Admitted != null));
+            Assert.Null(Local("100001").Admitted);
         }
     }
 }
