@@ -58,5 +58,66 @@ namespace Fennorix.Tests
             Assert.Equal("Disabled", Phone.WaitForDialog("alert").Title);
             Assert.False(stats.Find<Grid>("statsGrid").IsVisible);
         }
+
+        [Fact]
+        public void F2_MessagesTabListsTheServersNotificationsAndOpensOne()
+        {
+            ScanIn();
+            server.Store.InsertRow("Message", new JObject { ["Type"] = "notification", ["Content"] = "Bar closes at 23:00", ["IsEnabled"] = true,
+                ["TargetEvent"] = EventId.ToString(), ["CreatedDate"] = DateTime.UtcNow });
+            Control("restrict_stats");
+            Sync();
+
+            var notes = Tab<Note>();
+            var list = notes.Find<ListView>("listMessages");
+            IEnumerable<Message> Listed() => (IEnumerable<Message>)list.ItemsSource ?? new Message[0];
+            Assert.True(Phone.User.WaitFor(() => Listed().Select(x => x.Content).SequenceEqual(new[] { "Bar closes at 23:00", "Welcome to Fennorix Launch Night: doors open at 18:00" })));
+
+            Phone.User.Run(() => list.SelectedItem = Listed().Last());
+            var detail = Phone.User.WaitForPage<NoteDetail>();
+            Assert.Equal("Welcome to Fennorix Launch Night: doors open at 18:00", detail.Find<Label>("labelContent").Text);
+            Assert.Equal(Listed().Last().CreatedDate.ToString("g"), detail.Find<Label>("labelCreatedDate").Text);
+        }
+
+        [Fact]
+        public void F3_SettingsListToggleSavedAndHonouredInfoWarningAndRestriction()
+        {
+            server.Store.InsertRow("Attendee", new JObject { ["EventId"] = EventId.ToString(), ["FirstName"] = "Nina", ["LastName"] = "Walk-in" });
+            ScanIn();
+            var guestlist = Tab<Guestlist>();
+            IEnumerable<Attendee> Listed() => (IEnumerable<Attendee>)guestlist.FindByName<ListView>("listGuestList").ItemsSource ?? new Attendee[0];
+            Assert.True(Phone.User.WaitFor(() => Listed().Count() == 9));
+
+            var more = Tab<More>();
+            var list = more.Find<ListView>("listSettings");
+            Assert.Equal(new[] { "CheckoutMode", "IsFrontFacing", "ContinuousScan", "SelfCheckin", "RepeatScan", "ScanPrompt", "ManifestMode", "DisableSounds", "ReturnToList",
+                "StartGuestList", "HideAllAttendees", "SearchLastName", "EmailSearch", "AdditionalInfoSearch", "ShowAllGuests", "ShowOtherNames", "OfflineMode", "DontShowStartScreen" },
+                Phone.User.Run(() => list.ItemsSource.Cast<Setting>().Select(x => x.Name).ToArray()));
+            void Toggle(string name) => Phone.User.Run(() =>
+            {
+                var cell = (ViewCell)list.TemplatedItems[list.ItemsSource.Cast<Setting>().ToList().FindIndex(x => x.Name == name)];
+                All(cell.View).OfType<Switch>().Single().IsToggled = true;
+            });
+
+            Toggle("HideAllAttendees");
+            Assert.True(Phone.Eventually(() => JObject.Parse(Phone.Host.Files.LoadText(Constants.UserDataPath))["Store"].Any(x => (string)x["Name"] == "HideAllAttendees" && (bool)x["IsEnabled"])));
+            Tab<Guestlist>();
+            Assert.True(Phone.User.WaitFor(() => Listed().Select(x => x.FirstName).SequenceEqual(new[] { "Nina" })));
+
+            Tab<More>();
+            Phone.User.Run(() => list.SelectedItem = list.ItemsSource.Cast<Setting>().First(x => x.Name == "OfflineMode"));
+            Assert.Equal(("Info", "This stops app syncing with the cloud."), (Phone.WaitForDialog("alert").Title, Phone.User.LastShown("alert").Message));
+            Toggle("SelfCheckin");
+            Assert.True(Phone.User.WaitFor(() => Phone.User.LastShown("alert").Message.StartsWith("When using kiosk mode")));
+            Assert.True(App.Settings.IsEnabled("SelfCheckin"));
+
+            Control("restrict_settings");
+            Sync();
+            Tab<Guestlist>();
+            Phone.User.ClearShown();
+            Tab<More>();
+            Assert.Equal("This device has been restricted from changing settings", Phone.WaitForDialog("alert").Message);
+            Assert.False(list.IsVisible);
+        }
     }
 }
