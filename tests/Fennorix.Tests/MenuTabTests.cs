@@ -119,5 +119,38 @@ namespace Fennorix.Tests
             Assert.Equal("This device has been restricted from changing settings", Phone.WaitForDialog("alert").Message);
             Assert.False(list.IsVisible);
         }
+
+        [Fact]
+        public void F3_MoreShowsWhoAmIAndOpensTaggingModeWifiUpdateAndHelp()
+        {
+            ScanIn();
+            var more = Tab<More>();
+            Assert.True(Phone.User.WaitFor(() => more.FindByName<Label>("whoAmI").Text == "anna@example.com"));
+
+            more.Press("Add tags when guests are scanned");
+            var tags = Phone.User.WaitForPage<TaggingMode>().Find<ListView>("listTaggingMode");
+            Phone.User.Run(() => All(((ViewCell)tags.TemplatedItems[tags.ItemsSource.Cast<Tag>().ToList().FindIndex(x => x.Name == "Press")]).View).OfType<Switch>().Single().IsToggled = true);
+            Assert.Contains("\"Name\":\"Press\",\"IsSelected\":true,\"IsUsedInTaggingMode\":true", Phone.Host.Files.LoadText(Constants.TagListDataPath));
+            Phone.User.Await(() => more.Navigation.PopAsync());
+            Tab<Scan>();
+            CheckIn("100004");
+            Sync();
+            Assert.Equal("Press, ", (string)server.Store.FindGuestByBarcode("100004")["Tags"]);
+
+            more = Tab<More>();
+            Phone.User.Answer("http://www.google.com/wifi");
+            more.Press("Public Wifi");
+            Assert.Equal("Blocked", Phone.WaitForDialog("alert").Title);
+            Phone.User.Answer(server.BaseAddress + "/portal");
+            more.Press("Public Wifi");
+            Assert.True(Phone.User.WaitFor(() => Phone.Host.TopPage() is ContentPage page && page.Content is WebView web && ((UrlWebViewSource)web.Source).Url == server.BaseAddress + "/portal"));
+            Phone.User.Await(() => more.Navigation.PopAsync());
+
+            var (opened, uris) = (Phone.Host.Store.Opened, Phone.Host.OpenedUris.Count);
+            more.Press("Update app");
+            Assert.Equal(opened + 1, Phone.Host.Store.Opened);
+            Toolbar(more, "Help");
+            Assert.True(Phone.User.WaitFor(() => Phone.Host.OpenedUris.Skip(uris).SequenceEqual(new[] { new Uri(Constants.SupportLink) })));
+        }
     }
 }
