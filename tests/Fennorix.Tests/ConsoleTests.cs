@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Fennorix.Model.DataObjects;
 using Fennorix.Pages;
 using Fennorix.Pages.MenuPages;
+using Fennorix.Server;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
 
@@ -11,25 +15,34 @@ namespace Fennorix.Tests
     [Collection("app")]
     public class ConsoleTests
     {
-        [Fact]
-        public void F4_ConsoleCommandsThatNeedNoServer()
+        /// <summary>Opens the console from the More tab of the Menu shown.</summary>
+        internal static DeveloperConsole Open()
         {
-            var menu = Phone.DemoSignIn();
+            var menu = App.Menu;
             Phone.User.Run(() => menu.CurrentPage = menu.Children[4]);
             var more = Phone.User.WaitForPage<More>();
             Phone.User.Run(() => ((IMenuItemController)more.ToolbarItems.First(x => x.Text == "Console")).Activate());
-            var console = Phone.User.WaitForPage<DeveloperConsole>();
-            var lines = Phone.User.Run(() => (IList<string>)console.FindByName<ListView>("listConsole").ItemsSource);
+            return Phone.User.WaitForPage<DeveloperConsole>();
+        }
 
-            string Run(string command)
-            {
-                var before = Phone.User.Run(() => lines.Count);
-                Phone.User.ClearShown();
-                console.Type("textConsole", command);
-                console.Press("Go");
-                Phone.Eventually(() => Phone.User.Run(() => lines.Count) > before || Phone.User.Shown.Any(), 5);
-                return Phone.User.Run(() => lines.Count > before ? lines.Last() : Phone.User.LastShown()?.Message);
-            }
+        /// <summary>Types a command, presses Go and gives the console's new line or the alert it showed.</summary>
+        internal static string Run(DeveloperConsole console, string command)
+        {
+            var lines = Phone.User.Run(() => (IList<string>)console.FindByName<ListView>("listConsole").ItemsSource);
+            var before = Phone.User.Run(() => lines.Count);
+            Phone.User.ClearShown();
+            console.Type("textConsole", command);
+            console.Press("Go");
+            Phone.Eventually(() => Phone.User.Run(() => lines.Count) > before || Phone.User.Shown.Any(), 5);
+            return Phone.User.Run(() => lines.Count > before ? lines.Last() : Phone.User.LastShown()?.Message);
+        }
+
+        [Fact]
+        public void F4_ConsoleCommandsThatNeedNoServer()
+        {
+            Phone.DemoSignIn();
+            var console = Open();
+            string Run(string command) => ConsoleTests.Run(console, command);
 
             Assert.Equal("No mappings found", Run("bmap"));
             Assert.Equal("Created map 'Gate'", Run("bmap Gate 2 6"));
@@ -69,6 +82,49 @@ namespace Fennorix.Tests
             Assert.Equal("[checkinIntervalInMilliseconds] must be greater than 499", Run("simstart 100"));
             Assert.Equal("Please provide a tag i.e. GATE1", Run("settag"));
             Assert.Equal("No command found", Run("dance"));
+        }
+    }
+}
+
+namespace Fennorix.Tests
+{
+    [Collection("app")]
+    public class ServerConsoleTests : ServerTest
+    {
+        [Fact]
+        public void F4_G8_ConsoleSimulatesCheckinsChangesEndpointAndKills()
+        {
+            ScanIn();
+            var console = ConsoleTests.Open();
+            int Admitted() => server.Store.GetRows("Attendee").Count(x => x["Admitted"].Type != JTokenType.Null);
+
+            Phone.User.Answer(true);
+            Assert.StartsWith("Simulation started", ConsoleTests.Run(console, "simstart 500"));
+            Assert.Equal("SIM - Are you sure?", Phone.User.LastShown("confirm").Title);
+            Assert.Equal("Simulation running", ConsoleTests.Run(console, "simstatus"));
+            Assert.True(Phone.Eventually(() => App.DataContext.GetSyncsPending() >= 3));
+            Assert.StartsWith("Simulation stopped", ConsoleTests.Run(console, "simstop"));
+            Assert.Equal("Simulation not running", ConsoleTests.Run(console, "simstatus"));
+            System.Threading.Thread.Sleep(1000);
+            Sync();
+            var admitted = Admitted();
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal((admitted, 0), (Admitted(), App.DataContext.GetSyncsPending()));
+            Assert.True(admitted >= 3);
+
+            using var second = ServerHost.Start(ServerHost.DefaultSeedFile, Path.Combine(Path.GetTempPath(), "fennorix-tests", Guid.NewGuid() + ".json"));
+            Assert.Equal("Endpoint changed to  " + second.BaseAddress, ConsoleTests.Run(console, "changeep " + second.BaseAddress));
+            Assert.Equal("Endpoint changed", Phone.WaitForDialog("alert").Title);
+            Phone.User.Await(() => console.Navigation.PopAsync());
+            Phone.User.Answer("YES");
+            Toolbar(Tab<More>(), "Sign out");
+            Phone.User.WaitForPage<Signin>();
+            Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5)));
+            Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>(20));
+            Assert.Equal(("anna@example.com", null), (second.Store.Authenticate(App.UserManager.AccessToken), server.Store.Authenticate(App.UserManager.AccessToken)));
+
+            ConsoleTests.Run(ConsoleTests.Open(), "kill");
+            Assert.True(Phone.Host.Native.Closed);
         }
     }
 }
