@@ -88,11 +88,22 @@ namespace Fennorix.Host
             return host;
         }
 
-        /// <summary>Creates the app on the main thread and starts it, as the platform does.</summary>
+        /// <summary>
+        /// Creates the app on the main thread and starts it, as the platform does: a new MainPage
+        /// replaces the root page and the modals shown over the old one, and the translations are
+        /// fetched (not awaited).
+        /// </summary>
         public App StartApp() => User.Run(() =>
         {
             var app = new App();
+            app.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    foreach (var modal in app.MainPage.Navigation.ModalStack.ToList())
+                        app.MainPage.Navigation.PopModalAsync(false);
+            };
             app.SendStart();
+            _ = app.InitializeTranslations();
             return app;
         });
 

@@ -80,6 +80,26 @@ namespace Fennorix.Tests
 
             Assert.True(Phone.User.WaitFor(() => cancelled && Phone.Host.TopPage() is Signin page && page != signin));
             Assert.False(Phone.Host.Files.FileExists(Constants.EventDataPath));
+
+            // EventListing's Cancel on a first sign-in: the new Signin replaces the root and the event list shown over it.
+            signin = OpenSignin();
+            SignIn(signin);
+            var listing = Phone.User.WaitForPage<EventListing>();
+            cancelled = false;
+            press = (s, e) =>
+            {
+                QueryExtensionHandler.ProgressUpdated -= press;
+                cancelled = true;
+                try { listing.Press("btnCancel"); }
+                catch (Exception) { } // it then saves the null previous event and throws, after cancelling
+            };
+            QueryExtensionHandler.ProgressUpdated += press;
+            var events = listing.Find<ListView>("eventsList");
+            Phone.User.Run(() => events.SelectedItem = events.ItemsSource.Cast<Event>().First());
+
+            Assert.True(Phone.User.WaitFor(() => cancelled && Phone.Host.TopPage() is Signin page && page != signin && Application.Current.MainPage.Navigation.ModalStack.Count == 0, 20));
+            Assert.Equal("Couldn't download attendees, please check your connection", Phone.WaitForDialog("alert").Message);
+            Assert.False(Phone.Host.Files.FileExists(Constants.EventDataPath));
         }
 
         [Fact]
