@@ -282,8 +282,12 @@ namespace Fennorix
             if (attendee.PlusOnes > 0)
             {
                 stepperPlusOnes.IsVisible = true;
+                // Set to this guest without ValueChanged, so showing a guest saves nothing.
+                stepperPlusOnes.ValueChanged -= StepperPlusOnesValueChanged;
                 // The stepper cannot admit more plus ones than the guest is allowed.
                 stepperPlusOnes.Maximum = attendee.PlusOnes;
+                stepperPlusOnes.Value = attendee.AdmittedPlusOnes;
+                stepperPlusOnes.ValueChanged += StepperPlusOnesValueChanged;
                 labelAdmitted.Text = String.Format(Tr["Fennorix_GuestDetail_PlusOnesAdmitted"], attendee.AdmittedPlusOnes, attendee.PlusOnes);
             }
             else

@@ -97,16 +97,50 @@ namespace Fennorix.Tests
         }
 
         [Fact]
-        public void E3_PlusOnesStepperAdmitsPlusOnes()
+        public void E3_PlusOnesStepperStartsAtTheOpenedGuestsCountAndSavesEachStep()
         {
-            var detail = Open("Tom Walsh");
-            var stepper = detail.Find<Stepper>("stepperPlusOnes");
-            Assert.Equal(3, Phone.User.Run(() => stepper.Maximum));
+            guestlist = OpenGuestlist();
+            Phone.User.Run(() => App.Settings.Update("ReturnToList", false));
+            Stepper stepper = null;
+            GuestDetail Show(string fullName, double value, double maximum)
+            {
+                var detail = Open(fullName);
+                stepper = detail.Find<Stepper>("stepperPlusOnes");
+                Assert.Equal((value, maximum), Phone.User.Run(() => (stepper.Value, stepper.Maximum)));
+                return detail;
+            }
+            // As the platform's + and − buttons do: one increment, within Minimum and Maximum.
+            void Step(int by, string barcode, int saved)
+            {
+                Phone.User.Run(() => ((IElementController)stepper).SetValueFromRenderer(Stepper.ValueProperty, stepper.Value + by));
+                Assert.True(Phone.Eventually(() => Stored(barcode).AdmittedPlusOnes == saved));
+            }
 
-            Phone.User.Run(() => stepper.Value = 2);
-            Assert.True(Phone.User.WaitFor(() => detail.FindByName<Label>("labelAdmitted").Text == "2 of 3 plus one(s) admitted"));
-            Assert.True(Phone.Eventually(() => Stored("100007").AdmittedPlusOnes == 2 && Stored("100007").History.Contains("Attendee 2 of 3 plus ones admitted")));
+            var tom = Show("Tom Walsh", 0, 3);
+            Step(+1, "100007", 1);
+            Step(+1, "100007", 2);
+            Assert.Equal("2 of 3 plus one(s) admitted", Text(tom, "labelAdmitted"));
+
+            Show("Oliver Bennett", 0, 1);
+            Step(+1, "100001", 1);
+            Step(+1, "100001", 1);
+            Step(-1, "100001", 0);
+
+            Show("Tom Walsh", 2, 3).Press("buttonCheckToggle");
+            Assert.True(Phone.Eventually(() => Stored("100007").AdmittedPlusOnes == 3));
+            Show("Oliver Bennett", 0, 1);
+            Show("Tom Walsh", 3, 3);
+            Step(-1, "100007", 2);
+
+            Control("restrict_checkout");
             Sync();
+            Step(-1, "100007", 2);
+            Assert.True(Phone.User.WaitFor(() => stepper.Value == 2));
+
+            Sync();
+            var oliver = server.Store.FindGuestByBarcode("100001");
+            Assert.Equal((0, "Attendee 1 of 1 plus ones admitted; Attendee 0 of 1 plus ones admitted"),
+                ((int)oliver["AdmittedPlusOnes"], string.Join("; ", ((string)oliver["History"]).Split('\n').Where(x => x.Contains("plus ones")).Select(x => x.Substring(x.IndexOf("Attendee"))))));
             Assert.Equal(2, (int)server.Store.FindGuestByBarcode("100007")["AdmittedPlusOnes"]);
         }
 
