@@ -185,21 +185,23 @@ namespace Fennorix.Tests
             List<string> Counts() => Phone.User.Run(() => ((IEnumerable<Tally>)list.ItemsSource).Select(x => x.Name + " " + x.Total).ToList());
             Assert.Equal(new[] { "Bar 2" }, Counts());
 
-            Phone.User.Answer("Cloakroom");
+            // A name over 25 characters is listed cut short; + and − count under the tally's own name.
+            const string name = "Overflow seating in the east atrium", shown = "Overflow seating in the e...";
+            Phone.User.Answer(name);
             tallies.Press("New tally");
-            Assert.True(Phone.User.WaitFor(() => Counts().SequenceEqual(new[] { "Bar 2", "Cloakroom 0" })));
+            Assert.True(Phone.User.WaitFor(() => Counts().SequenceEqual(new[] { "Bar 2", shown + " 0" })));
             void Tap(string tally, string button, string expected)
             {
                 Phone.User.Click(InRow<Button>(list, x => ((Tally)x).Name == tally, x => x.Text == button));
                 Assert.True(Phone.User.WaitFor(() => Counts().Contains(expected)));
             }
-            Tap("Cloakroom", "+", "Cloakroom 1");
-            Tap("Cloakroom", "+", "Cloakroom 2");
+            Tap(shown, "+", shown + " 1");
+            Tap(shown, "+", shown + " 2");
             Tap("Bar", "−", "Bar 1");
 
             Sync();
             var added = server.Store.GetRows("Tallies").Where(x => !((string)x["id"]).StartsWith("b0000000")).Select(x => x["Name"] + " " + x["Status"]);
-            Assert.Equal(new[] { "Bar removed", "Cloakroom added", "Cloakroom added", "Cloakroom header" }, added.OrderBy(x => x));
+            Assert.Equal(new[] { "Bar removed", name + " added", name + " added", name + " header" }, added.OrderBy(x => x));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Fennorix.Model.DataObjects;
 using Xamarin.Forms;
@@ -20,14 +21,14 @@ namespace Fennorix.Pages {
         private async void AddClicked(object sender, EventArgs e) {
             var t = ((Button)sender).BindingContext as Tally;
             if (t == null) return;
-            await App.DataContext.AddTally(t.Name);
+            await App.DataContext.AddTally(await FullName(t.Name));
             await Reload();
         }
 
         private async void RemoveClicked(object sender, EventArgs e) {
             var t = ((Button)sender).BindingContext as Tally;
             if (t == null) return;
-            await App.DataContext.RemoveTally(t.Name);
+            await App.DataContext.RemoveTally(await FullName(t.Name));
             await Reload();
         }
 
@@ -36,6 +37,12 @@ namespace Fennorix.Pages {
             if (string.IsNullOrWhiteSpace(name)) return;
             await App.DataContext.CreateTally(name);
             await Reload();
+        }
+
+        /// <summary>GetTallies shows names longer than 25 characters cut short: + and − write under the tally's own name.</summary>
+        private static async Task<string> FullName(string shown) {
+            var tallies = await App.DataContext.Client.GetSyncTable<Tally>().ToListAsync();
+            return tallies.Select(x => x.Name).FirstOrDefault(x => x.Length > 25 && x.Substring(0, 25) + "..." == shown) ?? shown;
         }
 
         private async Task Reload() {
