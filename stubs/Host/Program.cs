@@ -7,7 +7,10 @@ using Fennorix;
 using Fennorix.Host;
 
 if (args.Length > 0)
+{
     Constants.Endpoint = args[0];
+    Constants.IPLocationAddress = Constants.ServiceAddress + "/iplocation";
+}
 var folder = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "fennorix-phone");
 
 var host = PhoneHost.Boot(folder);

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Fennorix.Pages;
 using Newtonsoft.Json.Linq;
@@ -32,19 +34,28 @@ namespace Fennorix.Tests
         }
 
         [Fact]
-        public void G9_TranslationsFromTheLocatedLanguageShowOnPagesBuiltAfterwards()
+        public void G9_TheStartFetchesTheLocatedLanguagesStringsForPagesBuiltAfterwards()
         {
-            server.Store.IpLanguage = "French";
-            server.Store.SetTranslation("French", "Fennorix_Stats_Overview", "Aperçu de l'événement");
-            Constants.IPLocationAddress = server.IpLocationAddress;
-            OpenSignin();
-            Phone.User.Await(() => ((App)Application.Current).InitializeTranslations());
-            Assert.Equal("Connexion", App.Translations["Fennorix_Signin_Title"]);
+            server.Store.SetTranslation("French", "Fennorix_Signin_ErrorBarcodeIssue", "Problème de code-barres");
+            Signin StartAndSignIn(string language, Func<bool> translated)
+            {
+                server.Store.IpLanguage = language;
+                Phone.Start(server.BaseAddress);
+                Assert.True(Phone.Eventually(translated));
+                Phone.User.WaitForPage<Pages.Slides.Signup>().Press("btnSignin");
+                var signin = Phone.User.WaitForPage<Signin>();
+                Phone.User.Scan("not a sign-in barcode");
+                return signin;
+            }
+            string Title(Signin signin) => ((IDictionary<string, string>)typeof(Signin).GetProperty("Tr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(signin))["Fennorix_Signin_Title"];
 
-            Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5)));
-            Phone.User.WaitForPage<Scan>(20);
-            var chart = Tab<Pages.Stats>().Find<Grid>("gridChart");
-            Assert.True(Phone.User.WaitFor(() => ((Label)((StackLayout)chart.Children[0]).Children[0]).Text == "Aperçu de l'événement"));
+            var french = StartAndSignIn("French", () => App.Translations.ContainsKey("Fennorix_Signin_Title"));
+            Assert.Equal(("Connexion", "Problème de code-barres"), (Title(french), Phone.WaitForDialog("alert").Title));
+
+            // A language with no strings: once its (empty) answer has come, the pages stay English.
+            IDictionary<string, string> started = null;
+            var english = StartAndSignIn("Klingon", () => (started ??= App.Translations) != App.Translations);
+            Assert.Equal(("", "Barcode Issue"), (Title(english), Phone.WaitForDialog("alert").Title));
         }
     }
 }

@@ -24,6 +24,7 @@ namespace Fennorix.Tests
         public static App Start(string endpoint = "http://127.0.0.1:9", Action<string> prepare = null)
         {
             Constants.Endpoint = endpoint;
+            Constants.IPLocationAddress = Constants.ServiceAddress + "/iplocation";
             Constants.SyncInterval = 3600;
             Constants.HeartbeatInterval = 3600;
             Constants.MessageCheckInterval = 3600;
