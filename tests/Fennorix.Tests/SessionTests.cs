@@ -65,17 +65,26 @@ namespace Fennorix.Tests
         [Fact]
         public void B2_CancelledDownloadGoesBackToSigninAndRemovesTheEvent()
         {
-            var signin = OpenSignin();
             var cancelled = false;
-            EventHandler press = null;
-            press = (s, e) =>
+            // Presses the page's Cancel at the download's first progress update.
+            void CancelOnProgress(Page page, string button)
             {
-                QueryExtensionHandler.ProgressUpdated -= press;
-                if (!cancelled)
-                    signin.Press("buttonCancel");
-                cancelled = true;
-            };
-            QueryExtensionHandler.ProgressUpdated += press;
+                cancelled = false;
+                EventHandler press = null;
+                press = (s, e) =>
+                {
+                    QueryExtensionHandler.ProgressUpdated -= press;
+                    if (cancelled)
+                        return;
+                    cancelled = true;
+                    try { page.Press(button); }
+                    catch (Exception) { } // EventListing's then saves the null previous event and throws, after cancelling
+                };
+                QueryExtensionHandler.ProgressUpdated += press;
+            }
+
+            var signin = OpenSignin();
+            CancelOnProgress(signin, "buttonCancel");
             Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5)));
 
             Assert.True(Phone.User.WaitFor(() => cancelled && Phone.Host.TopPage() is Signin page && page != signin));
@@ -85,15 +94,7 @@ namespace Fennorix.Tests
             signin = OpenSignin();
             SignIn(signin);
             var listing = Phone.User.WaitForPage<EventListing>();
-            cancelled = false;
-            press = (s, e) =>
-            {
-                QueryExtensionHandler.ProgressUpdated -= press;
-                cancelled = true;
-                try { listing.Press("btnCancel"); }
-                catch (Exception) { } // it then saves the null previous event and throws, after cancelling
-            };
-            QueryExtensionHandler.ProgressUpdated += press;
+            CancelOnProgress(listing, "btnCancel");
             var events = listing.Find<ListView>("eventsList");
             Phone.User.Run(() => events.SelectedItem = events.ItemsSource.Cast<Event>().First());
 
