@@ -62,6 +62,7 @@ namespace Fennorix.Tests
         [Fact]
         public void F2_MessagesTabListsTheServersNotificationsAndOpensOne()
         {
+            var second = server.Store.AddEvent("anna@example.com", "Second Night", true, DateTime.UtcNow, DateTime.UtcNow.AddDays(2)).Id;
             ScanIn();
             server.Store.InsertRow("Message", new JObject { ["Type"] = "notification", ["Content"] = "Bar closes at 23:00", ["IsEnabled"] = true,
                 ["TargetEvent"] = EventId.ToString(), ["CreatedDate"] = DateTime.UtcNow });
@@ -77,6 +78,12 @@ namespace Fennorix.Tests
             var detail = Phone.User.WaitForPage<NoteDetail>();
             Assert.Equal("Welcome to Fennorix Launch Night: doors open at 18:00", detail.Find<Label>("labelContent").Text);
             Assert.Equal(Listed().Last().CreatedDate.ToString("g"), detail.Find<Label>("labelCreatedDate").Text);
+
+            // An event with no messages lists none.
+            Phone.User.Run(() => detail.Navigation.PopAsync());
+            SwitchEvent(second);
+            Tab<Note>();
+            Assert.True(Phone.User.WaitFor(() => !Listed().Any()));
         }
 
         [Fact]
@@ -117,7 +124,7 @@ namespace Fennorix.Tests
             Phone.User.ClearShown();
             Tab<More>();
             Assert.Equal("This device has been restricted from changing settings", Phone.WaitForDialog("alert").Message);
-            Assert.False(list.IsVisible);
+            Assert.True(Phone.User.WaitFor(() => !list.IsVisible));
         }
 
         [Fact]

@@ -33,6 +33,7 @@ namespace Fennorix.Tests
                 foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(x => typeof(Delegate).IsAssignableFrom(x.FieldType)))
                     field.SetValue(null, null);
             App.IsActiveSession = App.IsSignedOut = false;
+            App.EventListPage = null;
             var folder = Path.Combine(Path.GetTempPath(), "fennorix-tests", Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);

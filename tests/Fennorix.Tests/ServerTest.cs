@@ -61,6 +61,16 @@ namespace Fennorix.Tests
 
         protected static void Sync() => Phone.User.Await(() => App.DataContext.SyncData(), 30);
 
+        /// <summary>Picks an event on More's Switch event, confirms, and waits for its download to close the list.</summary>
+        protected static void SwitchEvent(Guid id)
+        {
+            Tab<More>().Press("Switch event");
+            var events = Phone.User.WaitForPage<EventListing>().Find<ListView>("eventsList");
+            Phone.User.Answer(true);
+            Phone.User.Run(() => events.SelectedItem = events.ItemsSource.Cast<Model.DataObjects.Event>().First(x => x.Id == id));
+            Assert.True(Phone.User.WaitFor(() => App.DataContext.CurrentEvent.Id == id && Application.Current.MainPage.Navigation.ModalStack.Count == 0, 20));
+        }
+
         /// <summary>Scans a guest's ticket on the Scan tab and waits for the check-in to be pending.</summary>
         protected static void CheckIn(string barcode)
         {

@@ -32,6 +32,17 @@ namespace Fennorix.Tests
             Assert.Equal(7, Phone.User.Await(() => App.DataContext.GetAttendeesCountAsync(), 10)); // one of the 8 is blocked
             Assert.Equal("Fennorix Launch Night", App.DataContext.CurrentEvent.Title);
 
+            // The wrong password's try left no second download handler, so one Scan page processes each scan once.
+            var played = Phone.Host.Audio.Played.Count;
+            Phone.User.Scan("100001");
+            Phone.User.Run(() => App.Settings.Update("ScanPrompt", true));
+            Phone.User.Answer(true);
+            Phone.User.Scan("100003");
+            Assert.True(Phone.User.WaitFor(() => Phone.Host.Audio.Played.Count == played + 2));
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(new[] { "success", "success" }, Phone.Host.Audio.Played.Skip(played));
+            Assert.Single(Phone.User.Shown, x => x.Kind == "confirm");
+
             foreach (var e in server.Store.GetEvents("anna@example.com"))
                 server.Store.UpdateEvent(e.Id, x => x.Active = false);
             SignIn(OpenSignin());
@@ -55,11 +66,18 @@ namespace Fennorix.Tests
             var completed = Phone.User.WaitForPage<Completed>();
             Assert.Equal("We've sent the demo ticket to ben@example.com", completed.Find<Label>("textSentTo").Text);
             Assert.Contains(server.Store.Tickets, x => x.Username == "ben@example.com");
+            var second = server.Store.AddEvent("ben@example.com", "Second Night", true, DateTime.UtcNow.AddDays(1), DateTime.UtcNow.AddDays(2));
+            server.Store.InsertRow("Attendee", new JObject { ["EventId"] = second.Id.ToString(), ["FirstName"] = "Zoe", ["Barcode"] = "200001" });
 
             completed.Press("Browse the guest list");
             Assert.IsType<Guestlist>(Phone.User.WaitForPage<Guestlist>(20));
             Assert.Equal("ben@example.com", App.UserManager.Username);
-            Assert.Equal(server.Store.GetEvents("ben@example.com").Single().Id, App.DataContext.CurrentEvent.Id);
+            Assert.Equal(server.Store.GetEvents("ben@example.com").First().Id, App.DataContext.CurrentEvent.Id);
+
+            // Switch event lists the account's events and downloads the picked one.
+            SwitchEvent(second.Id);
+            Assert.Equal("Zoe", Phone.User.Await(() => App.DataContext.GetAttendeeByBarcode("200001"), 10).FirstName);
+            Assert.Same(App.Menu.Children[0], App.Menu.CurrentPage);
         }
 
         [Fact]
@@ -89,6 +107,14 @@ namespace Fennorix.Tests
 
             Assert.True(Phone.User.WaitFor(() => cancelled && Phone.Host.TopPage() is Signin page && page != signin));
             Assert.False(Phone.Host.Files.FileExists(Constants.EventDataPath));
+
+            // Signing in again on the new Signin: the cancelled page neither removes the event nor answers scans.
+            Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5)));
+            Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>(20));
+            Phone.User.ClearShown();
+            CheckIn("100001");
+            Assert.True(Phone.Host.Files.FileExists(Constants.EventDataPath));
+            Assert.Null(Phone.User.LastShown("alert"));
 
             // EventListing's Cancel on a first sign-in: the new Signin replaces the root and the event list shown over it.
             signin = OpenSignin();

@@ -44,11 +44,7 @@ namespace Fennorix.Pages {
         private async Task AppearingAsync() {
             var list = await App.DataContext.GetMessages();
 
-            if (list.Count > 0) {
-                // The source is replaced only when messages exist; an empty result leaves whatever
-                // list was shown before.
-                listMessages.ItemsSource = list.Where( x => x.Type == "notification" );
-            }
+            listMessages.ItemsSource = list.Where( x => x.Type == "notification" );
         }
 
         public void Note_Selected(object sender, SelectedItemChangedEventArgs e) {

@@ -435,8 +435,9 @@ namespace Fennorix.Pages
 			// Subscribe to updates so that the progress bar works
 			QueryExtensionHandler.SubscribeToProgressUpdate(this);
 
-			// Subscribe to updates from the cloud only at this point. Software can be shutdown if you press cancel,
-			// causing this subscription to linger.
+			// Subscribe to updates from the cloud only at this point. Removed first, so that a retried sign-in
+			// keeps a single subscription.
+			EventRaiser.DownloadCompleted -= AppDataContextDownloadCompleted;
 			EventRaiser.DownloadCompleted += AppDataContextDownloadCompleted; 
 
 			busyIndicator.IsVisible = true;
@@ -664,6 +665,7 @@ namespace Fennorix.Pages
 			// Clean out all events so that they don't idle after the download has been cancelled
 			App.UnsubscribeToSyncUpdate();
 			App.UnsubscribeToBarcodeScanned();
+			EventRaiser.DownloadCompleted -= AppDataContextDownloadCompleted;
 
 			App.IsActiveSession = false;
 			App.DataContext.IsSyncing = false;

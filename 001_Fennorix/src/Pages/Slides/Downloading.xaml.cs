@@ -26,6 +26,9 @@ namespace Fennorix.Pages.Slides
             this.password = password;
             this.guestList = guestList;
 
+            // As Signin does, hands the app the event list that Switch event shows; a picked event is downloaded here.
+            App.EventListPage = new EventListing(new Action(() => TaskUtilities.FireAndForgetSafeAsync(DownloadEvent(App.DataContext.CurrentEvent))));
+
             TaskUtilities.FireAndForgetSafeAsync(StartDemo());
         }
 
