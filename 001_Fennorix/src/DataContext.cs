@@ -86,8 +86,8 @@ namespace Fennorix
 
         /// <summary>
         /// Each barcode mapping also tries a sub-barcode of End characters starting at Start. This
-        /// applies only when the scan is longer than Start plus End, so with Start 2 and End 6 the
-        /// scan must be at least 9 characters long. Any of the candidates may match. Only the first
+        /// applies only when the scan is at least Start plus End long, so with Start 2 and End 6 the
+        /// scan must be at least 8 characters long. Any of the candidates may match. Only the first
         /// matching row is returned, or null.
         /// </summary>
         public async Task<Attendee> GetAttendeeByBarcode(string barcode)
@@ -99,7 +99,7 @@ namespace Fennorix
             var mappings = await MappingManager.GetMappings();
             foreach (Mapping m in mappings)
             {
-                if (barcode.Length > m.Start + m.End)
+                if (barcode.Length >= m.Start + m.End)
                 {
                     adjustedBarcodes.Add(barcode.Substring(m.Start, m.End));
                 }
@@ -217,7 +217,8 @@ namespace Fennorix
         /// <summary>
         /// The name search is case-insensitive and uses prefix matching. Two words are tried in
         /// every pairing of first, last and other names. Three words are tried as first and last,
-        /// either way round, or with the middle word as the other name.
+        /// either way round, or with the middle word as the other name. Four or more words return
+        /// nothing.
         /// </summary>
         public async Task<List<Attendee>> SearchForBarcodeByName(string name)
         {
@@ -266,6 +267,12 @@ namespace Fennorix
             }
 
             query = query + ") AND Barcode IS NOT NULL";
+
+            // ignore scans with four names, as SearchGuestlist does.
+            if (names.Length > 3)
+            {
+                return new List<Attendee>();
+            }
 
             List<Attendee> attendees = new List<Attendee>();
 

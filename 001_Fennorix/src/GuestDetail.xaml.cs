@@ -282,13 +282,7 @@ namespace Fennorix
             if (attendee.PlusOnes > 0)
             {
                 stepperPlusOnes.IsVisible = true;
-                // Set to this guest without ValueChanged, so showing a guest saves nothing.
-                stepperPlusOnes.ValueChanged -= StepperPlusOnesValueChanged;
-                // The stepper cannot admit more plus ones than the guest is allowed.
-                stepperPlusOnes.Maximum = attendee.PlusOnes;
-                stepperPlusOnes.Value = attendee.AdmittedPlusOnes;
-                stepperPlusOnes.ValueChanged += StepperPlusOnesValueChanged;
-                labelAdmitted.Text = String.Format(Tr["Fennorix_GuestDetail_PlusOnesAdmitted"], attendee.AdmittedPlusOnes, attendee.PlusOnes);
+                ShowPlusOnes();
             }
             else
             {
@@ -310,6 +304,20 @@ namespace Fennorix
             // Yield lets the layout update before scrolling back to the top.
             await Task.Yield();
             await guestDetailScrollView.ScrollToAsync(0, 0, false);
+        }
+
+        /// <summary>
+        /// Sets the stepper and its label to the guest's saved plus ones without ValueChanged, so
+        /// showing them saves nothing.
+        /// </summary>
+        private void ShowPlusOnes()
+        {
+            stepperPlusOnes.ValueChanged -= StepperPlusOnesValueChanged;
+            // The stepper cannot admit more plus ones than the guest is allowed.
+            stepperPlusOnes.Maximum = attendee.PlusOnes;
+            stepperPlusOnes.Value = attendee.AdmittedPlusOnes;
+            stepperPlusOnes.ValueChanged += StepperPlusOnesValueChanged;
+            labelAdmitted.Text = String.Format(Tr["Fennorix_GuestDetail_PlusOnesAdmitted"], attendee.AdmittedPlusOnes, attendee.PlusOnes);
         }
 
         private void History_Clicked(object sender, EventArgs e)
@@ -519,6 +527,7 @@ namespace Fennorix
             {
                 // Admitted plus ones are reset together with the guest.
                 attendee.AdmittedPlusOnes = 0;
+                ShowPlusOnes();
                 attendee.AddHistory("Undoing check in of group of " + (attendee.PlusOnes + 1));
                 App.Logger.Verbose("Undoing check in of group of " + (attendee.PlusOnes + 1) + " for " + attendee.FullName + "(" + attendee.Id + ")");
             }
@@ -702,6 +711,7 @@ namespace Fennorix
                 {
                     // A group check-in admits every plus one at once.
                     attendee.AdmittedPlusOnes = attendee.PlusOnes;
+                    ShowPlusOnes();
                     attendee.AddHistory("Group of " + (attendee.PlusOnes + 1) + " checked in");
                     App.Logger.Verbose("Checking in group of " + (attendee.PlusOnes + 1) + " for " + attendee.FullName + "(" + attendee.Id + ")");
                 }
@@ -752,11 +762,12 @@ namespace Fennorix
 
         private async Task PlusOnesChanged(ValueChangedEventArgs e)
         {
-            // Lowering the count counts as a check-out and needs that permission. Setting Value
-            // back raises ValueChanged again, with the old and new values swapped.
+            // Lowering the count counts as a check-out and needs that permission. A refused step
+            // sets the stepper back to the saved count without ValueChanged, once the stepper's own
+            // change has finished.
             if (e.NewValue < e.OldValue && await App.PermissionsManager.IsRevoked("restrict_checkout"))
             {
-                stepperPlusOnes.Value = e.OldValue;
+                Device.BeginInvokeOnMainThread(ShowPlusOnes);
                 return;
             }
 

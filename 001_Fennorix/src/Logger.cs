@@ -22,12 +22,12 @@ namespace Fennorix
             });
         }
         /// <summary>
-        /// Sends only when the EnableLogStream setting is on. The ignoreLoggingSetting flag does
-        /// not affect this check, and no such setting is seeded.
+        /// Sends only when the EnableLogStream setting is on, or when ignoreLoggingSetting is set. No
+        /// such setting is seeded.
         /// </summary>
         public void Verbose(string message, [CallerMemberName] string member = "",bool ignoreLoggingSetting = false)
         {
-            if (App.Settings == null || !App.Settings.IsEnabled("EnableLogStream"))
+            if (!ignoreLoggingSetting && (App.Settings == null || !App.Settings.IsEnabled("EnableLogStream")))
                 return;
             Task.Run(() =>
             {

@@ -126,22 +126,35 @@ namespace Fennorix.Tests
             Step(+1, "100001", 1);
             Step(-1, "100001", 0);
 
-            Show("Tom Walsh", 2, 3).Press("buttonCheckToggle");
+            // Checking in the group and undoing it set the stepper and its label to the saved count.
+            bool Admitted(Page page, int count) => Phone.User.WaitFor(() => stepper.Value == count && page.FindByName<Label>("labelAdmitted").Text == count + " of 3 plus one(s) admitted");
+            tom = Show("Tom Walsh", 2, 3);
+            tom.Press("buttonCheckToggle");
             Assert.True(Phone.Eventually(() => Stored("100007").AdmittedPlusOnes == 3));
-            Show("Oliver Bennett", 0, 1);
-            Show("Tom Walsh", 3, 3);
+            Assert.True(Admitted(tom, 3));
             Step(-1, "100007", 2);
+            Show("Oliver Bennett", 0, 1);
+            tom = Show("Tom Walsh", 2, 3);
+            Phone.User.Answer(true);
+            tom.Press("buttonUndoCheckin");
+            Assert.True(Phone.Eventually(() => Stored("100007").Admitted == null));
+            Assert.True(Admitted(tom, 0));
+            Step(+1, "100007", 1);
 
+            // A refused − sets the stepper back and saves nothing.
             Control("restrict_checkout");
             Sync();
-            Step(-1, "100007", 2);
-            Assert.True(Phone.User.WaitFor(() => stepper.Value == 2));
+            var history = Stored("100007").History;
+            Step(-1, "100007", 1);
+            Assert.True(Admitted(tom, 1));
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(history, Stored("100007").History);
 
             Sync();
             var oliver = server.Store.FindGuestByBarcode("100001");
             Assert.Equal((0, "Attendee 1 of 1 plus ones admitted; Attendee 0 of 1 plus ones admitted"),
                 ((int)oliver["AdmittedPlusOnes"], string.Join("; ", ((string)oliver["History"]).Split('\n').Where(x => x.Contains("plus ones")).Select(x => x.Substring(x.IndexOf("Attendee"))))));
-            Assert.Equal(2, (int)server.Store.FindGuestByBarcode("100007")["AdmittedPlusOnes"]);
+            Assert.Equal(1, (int)server.Store.FindGuestByBarcode("100007")["AdmittedPlusOnes"]);
         }
 
         [Fact]

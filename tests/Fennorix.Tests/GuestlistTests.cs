@@ -213,6 +213,17 @@ namespace Fennorix.Tests
             Back(Phone.User.CurrentPage);
             Phone.User.WaitForPage<Guestlist>();
 
+            // Checked in and out on the Scan tab since the list loaded: the detail shows the stored check-out.
+            CheckIn("100003");
+            Phone.User.Run(() => App.Settings.Update("CheckoutMode", true));
+            Phone.User.Scan("100003");
+            Assert.True(Phone.Eventually(() => Phone.User.Await(() => App.DataContext.GetAttendeeByBarcode("100003"), 10).Discharged != null));
+            Tab<Guestlist>();
+            Pick(guestlist, "Samuel Okafor");
+            Assert.True(Phone.User.WaitFor(() => Phone.Host.TopPage() is GuestDetail page && page.FindByName<Button>("buttonCheckToggle").Text == "Undo check out"));
+            Back(Phone.User.CurrentPage);
+            Phone.User.WaitForPage<Guestlist>();
+
             server.Store.DeleteRow("Attendee", (string)server.Store.FindGuestByBarcode("100002")["id"]);
             Sync();
             Pick(guestlist, "Grace Liu");

@@ -90,6 +90,9 @@ namespace Fennorix.Tests
             CantScan(scan, "Search by customer name", "nobody");
             var alert = Phone.WaitForDialog("alert");
             Assert.Equal(("Results", "No match found nobody"), (alert.Title, alert.Message));
+            Phone.User.ClearShown();
+            CantScan(scan, "Search by customer name", "Maria de la Cruz");
+            Assert.Equal("No match found Maria de la Cruz", Phone.WaitForDialog("alert").Message);
             Assert.True(Phone.Eventually(() => Local("100002").Admitted != null && Local("100008").Admitted != null));
         }
 
@@ -236,7 +239,7 @@ namespace Fennorix.Tests
             console.Type("textConsole", "bmap Gate 2 6");
             console.Press("Go");
             Phone.User.Run(() => console.Navigation.PopAsync());
-            Phone.User.Scan("XX100004YYYY");
+            Phone.User.Scan("XX100004");
 
             Assert.True(Shows(scan, "Maria Rossi\nChecked in at"));
             Assert.True(Phone.Eventually(() => Local("100004").Admitted != null));
@@ -245,6 +248,8 @@ namespace Fennorix.Tests
         [Fact]
         public void C7_ContinuousScanAndKioskSelfCheckinOnVision()
         {
+            server.Store.InsertRow("Attendee", new JObject { ["EventId"] = EventId.ToString(), ["FirstName"] = "Ivan", ["LastName"] = "Petrov", ["Barcode"] = "100009",
+                ["AdditionalInfo"] = "Crew: radio on channel 2", ["Admitted"] = DateTime.UtcNow });
             var scan = ScanIn();
             Phone.User.Run(() => App.Settings.Update("ContinuousScan", true));
             scan.Press("btnScan");
@@ -259,6 +264,29 @@ namespace Fennorix.Tests
             Phone.User.Detect("100001");
             Assert.True(Showing("Oliver Bennett restricted\n\rTAP FOR INFO", "ImageFail"));
             Assert.IsType<Vision>(Phone.User.CurrentPage);
+
+            // With RepeatScan, a barcode that matches no one still fails, checking in or out.
+            void Setting(string name, bool on) => Phone.User.Run(() => App.Settings.Update(name, on));
+            Setting("RepeatScan", true);
+            Phone.User.Detect("999999");
+            Assert.True(Showing("No match found", "ImageFail"));
+            Setting("CheckoutMode", true);
+            Phone.User.Detect("100001");
+            Assert.True(Showing("Oliver Bennett checked out.", "ImageSuccess"));
+            Phone.User.Detect("999999");
+            Assert.True(Showing("No match found", "ImageFail"));
+
+            // No to the check-out prompt shows no success.
+            Setting("RepeatScan", false);
+            Setting("ScanPrompt", true);
+            Phone.User.Answer(false);
+            Phone.User.Detect("100009");
+            Assert.Equal("Check-out guest?", Phone.WaitForDialog("confirm").Title);
+            Assert.True(Shows(scan, "Ready to scan"));
+            Assert.Equal("No match found", Status(vision));
+            Assert.Null(Local("100009").Discharged);
+            Setting("ScanPrompt", false);
+            Setting("CheckoutMode", false);
 
             var flash = vision.Find<StackLayout>("flashContainer");
             Phone.User.Tap(flash);

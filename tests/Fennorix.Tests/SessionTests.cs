@@ -191,6 +191,8 @@ namespace Fennorix.Tests
             Toolbar(more, "Sign out");
             Assert.IsType<Signin>(Phone.User.WaitForPage<Signin>());
             Assert.False(Phone.Host.Files.FileExists(Constants.EventDataPath));
+            // Logged whatever the EnableLogStream setting.
+            Assert.True(Phone.Eventually(() => File.ReadAllText(Path.Combine(Phone.Host.Files.Folder, "cloud.log")).Contains("User notified of 1 outstanding change(s)")));
         }
 
         [Fact]

@@ -34,6 +34,17 @@ namespace Fennorix.Tests
             Phone.User.Scan("100002");
             Assert.True(Phone.User.WaitFor(() => StatusText(scan, "labelSyncsPending") == "Offline mode"));
             Assert.False(Phone.User.WaitFor(() => Admitted("100002").Type != JTokenType.Null, 3));
+
+            // More than an hour after the last sync, the bar shows the sync's time.
+            Constants.SyncInterval = 3600;
+            System.Threading.Thread.Sleep(1500);
+            Phone.User.Run(() =>
+            {
+                App.DataContext.LastSyncTime = DateTime.Today.AddHours(-17).AddSeconds(7);
+                App.Settings.Update("OfflineMode", false);
+            });
+            Phone.User.Await(() => App.UpdateStatusBar());
+            Assert.True(Phone.User.WaitFor(() => StatusText(scan, "labelSyncsPending") == "Synced: 07:00:07"), StatusText(scan, "labelSyncsPending"));
         }
 
         [Fact]

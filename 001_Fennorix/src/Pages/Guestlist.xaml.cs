@@ -273,6 +273,7 @@ namespace Fennorix.Pages
             selectedAttendee.Barcode = fullAttendee.Barcode;
             selectedAttendee.BlockedDate = fullAttendee.BlockedDate;
             selectedAttendee.BlockedReason = fullAttendee.BlockedReason;
+            selectedAttendee.Discharged = fullAttendee.Discharged;
             selectedAttendee.CreatedBy = fullAttendee.CreatedBy;
             selectedAttendee.Email = fullAttendee.Email;
             selectedAttendee.DateOfBirth = fullAttendee.DateOfBirth;

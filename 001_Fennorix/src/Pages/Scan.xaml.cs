@@ -730,12 +730,6 @@ namespace Fennorix.Pages
                     if(!prompt)
                     {
                         App.AudioPlayer.PlayError();
-
-                        if (App._attendee != null)
-                        {
-                            App._attendee(attendee);
-                        }
-
                         imageStatus.Svg = _default;
                         imageStatus.ColorMapping = "000000=FF" + App.BrandColor.Replace("#", "");
                         labelLastScan.IsVisible = true;

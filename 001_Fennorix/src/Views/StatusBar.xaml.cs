@@ -117,7 +117,7 @@ namespace Fennorix.Views
 							lastSync = Math.Round(seconds / 60, 0).ToString() + this.Tr["Fennorix_StatusBar_MinutesAgo"];
 						}
 						if (seconds > 3600)
-							lastSync = App.DataContext.LastSyncTime.ToString("HH:mm:yy");
+							lastSync = App.DataContext.LastSyncTime.ToString("HH:mm:ss");
 					}
 					if (App.UserManager.Username == "demo@demo.com")
 						lastSync = "";

@@ -277,7 +277,7 @@ namespace Fennorix.Pages.MenuPages
 
      /// <summary>
      /// The attendee may be null when the barcode matches no one. Each branch checks for that
-     /// before reading members, except the RepeatScan success paths.
+     /// before reading members.
      /// </summary>
      public async void App_GuestScanSuccess(object sender, Attendee a)
      {   
@@ -300,10 +300,9 @@ namespace Fennorix.Pages.MenuPages
                 }
                 else
                 {
-                  // With RepeatScan on, any scan that fails validation is still shown as a
-                  // success, including one for a guest already processed. With a null attendee
-                  // this path dereferences a.
-                  if(!App.Settings.IsEnabled("RepeatScan"))
+                  // With RepeatScan on, any scan of a guest that fails validation is still shown
+                  // as a success, including one for a guest already processed. No match fails.
+                  if(a == null || !App.Settings.IsEnabled("RepeatScan"))
                   {
                     ImageSuccess.IsVisible = false;
                     ImageFail.IsVisible = true;
@@ -345,7 +344,7 @@ namespace Fennorix.Pages.MenuPages
                 }
                 else
                 {
-                  if(!App.Settings.IsEnabled("RepeatScan"))
+                  if(a == null || !App.Settings.IsEnabled("RepeatScan"))
                   {
                     ImageSuccess.IsVisible = false;
                     ImageFail.IsVisible = true;
