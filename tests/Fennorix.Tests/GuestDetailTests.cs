@@ -28,8 +28,6 @@ namespace Fennorix.Tests
             return (GuestDetail)Phone.User.CurrentPage;
         }
 
-        static Attendee Stored(string barcode) => Phone.User.Await(() => App.DataContext.GetAttendeeByBarcode(barcode), 10);
-
         static string Text(Page page, string label) => page.Find<Label>(label).Text;
 
         static bool Shows(Page page, string section) => page.Find<View>(section).IsVisible;

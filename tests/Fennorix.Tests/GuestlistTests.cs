@@ -36,6 +36,8 @@ namespace Fennorix.Tests
         internal static T InRow<T>(ListView list, Func<object, bool> item, Func<T, bool> which = null) where T : View => Phone.User.Run(() =>
             ((ITemplatedItemsView<Cell>)list).TemplatedItems.OfType<ViewCell>().Where(x => item(x.BindingContext)).SelectMany(x => All(x.View)).OfType<T>().First(x => which == null || which(x)));
 
+        internal static Attendee Stored(string barcode) => Phone.User.Await(() => App.DataContext.GetAttendeeByBarcode(barcode), 10);
+
         internal static void Back(Page page) => Phone.User.Run(() => { page.Navigation.PopAsync(); });
     }
 
@@ -217,7 +219,7 @@ namespace Fennorix.Tests
             CheckIn("100003");
             Phone.User.Run(() => App.Settings.Update("CheckoutMode", true));
             Phone.User.Scan("100003");
-            Assert.True(Phone.Eventually(() => Phone.User.Await(() => App.DataContext.GetAttendeeByBarcode("100003"), 10).Discharged != null));
+            Assert.True(Phone.Eventually(() => Stored("100003").Discharged != null));
             Tab<Guestlist>();
             Pick(guestlist, "Samuel Okafor");
             Assert.True(Phone.User.WaitFor(() => Phone.Host.TopPage() is GuestDetail page && page.FindByName<Button>("buttonCheckToggle").Text == "Undo check out"));

@@ -26,6 +26,8 @@ namespace Fennorix.Tests
 
         static string StatusBar(Page page) => Phone.User.Run(() => All(page).OfType<StatusBar>().First().FindByName<Label>("labelAdmittedInfo").Text);
 
+        static void Setting(string name, bool on) => Phone.User.Run(() => App.Settings.Update(name, on));
+
         static Attendee Local(string barcode) =>
             Phone.User.Await(() => App.DataContext.Client.SyncContext.Store.ExecuteSql<Attendee>("SELECT * FROM Attendee WHERE Barcode = '" + barcode + "'"), 10).Single();
 
@@ -105,7 +107,6 @@ namespace Fennorix.Tests
                 Phone.User.Scan(barcode);
                 Assert.True(Shows(scan, text), Status(scan));
             }
-            void Setting(string name, bool on) => Phone.User.Run(() => App.Settings.Update(name, on));
 
             ScanShows("100001", "Oliver Bennett\nChecked in at");
             Assert.True(Phone.Eventually(() => Local("100001").Admitted != null));
@@ -210,7 +211,7 @@ namespace Fennorix.Tests
         public void C5_ListBuilderCreatesAndAdmitsTheScannedGuest()
         {
             var scan = ScanIn();
-            Phone.User.Run(() => App.Settings.Update("ManifestMode", true));
+            Setting("ManifestMode", true);
             var data = new JObject { ["Kind"] = "fennorix_c", ["FirstName"] = AsyncHelpers.Base64Encode("JANE"), ["LastName"] = AsyncHelpers.Base64Encode("van doe"),
                 ["OtherNames"] = AsyncHelpers.Base64Encode("jd"), ["Email"] = AsyncHelpers.Base64Encode("jane@example.com"),
                 ["AdditionalInfo"] = AsyncHelpers.Base64Encode("Row 3"), ["Tags"] = "Press", ["Barcode"] = "400001" };
@@ -251,7 +252,7 @@ namespace Fennorix.Tests
             server.Store.InsertRow("Attendee", new JObject { ["EventId"] = EventId.ToString(), ["FirstName"] = "Ivan", ["LastName"] = "Petrov", ["Barcode"] = "100009",
                 ["AdditionalInfo"] = "Crew: radio on channel 2", ["Admitted"] = DateTime.UtcNow });
             var scan = ScanIn();
-            Phone.User.Run(() => App.Settings.Update("ContinuousScan", true));
+            Setting("ContinuousScan", true);
             scan.Press("btnScan");
             var vision = Phone.User.WaitForPage<Vision>();
             Assert.Equal("Ready to scan", Status(vision));
@@ -266,7 +267,6 @@ namespace Fennorix.Tests
             Assert.IsType<Vision>(Phone.User.CurrentPage);
 
             // With RepeatScan, a barcode that matches no one still fails, checking in or out.
-            void Setting(string name, bool on) => Phone.User.Run(() => App.Settings.Update(name, on));
             Setting("RepeatScan", true);
             Phone.User.Detect("999999");
             Assert.True(Showing("No match found", "ImageFail"));
@@ -297,8 +297,8 @@ namespace Fennorix.Tests
             Phone.User.Tap(vision.Find<Label>("labelStatus"));
             Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>());
 
-            Phone.User.Run(() => App.Settings.Update("ContinuousScan", false));
-            Phone.User.Run(() => App.Settings.Update("SelfCheckin", true));
+            Setting("ContinuousScan", false);
+            Setting("SelfCheckin", true);
             scan.Press("btnScan");
             vision = Phone.User.WaitForPage<Vision>();
             Assert.Equal((false, true), (vision.Find<Button>("CancelButton").IsVisible, vision.Find<Button>("AssistButton").IsVisible));
