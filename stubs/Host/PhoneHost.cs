@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Plugin.Toasts;
 using Xamarin.Forms;
@@ -27,6 +28,8 @@ namespace Fennorix.Host
         public List<Uri> OpenedUris => platform.OpenedUris;
         public readonly List<Exception> Errors = new List<Exception>();
         public event Action<Page> PageShown;
+        /// <summary>The start's fetch of the translations (App.InitializeTranslations).</summary>
+        public Task Translating { get; private set; }
 
         readonly PlatformServices platform;
         Page shownPage;
@@ -91,7 +94,7 @@ namespace Fennorix.Host
         /// <summary>
         /// Creates the app on the main thread and starts it, as the platform does: a new MainPage
         /// replaces the root page and the modals shown over the old one, and the translations are
-        /// fetched (not awaited).
+        /// fetched (not awaited; Translating completes when they are in).
         /// </summary>
         public App StartApp() => User.Run(() =>
         {
@@ -103,7 +106,7 @@ namespace Fennorix.Host
                         app.MainPage.Navigation.PopModalAsync(false);
             };
             app.SendStart();
-            _ = app.InitializeTranslations();
+            Translating = app.InitializeTranslations();
             return app;
         });
 

@@ -53,8 +53,7 @@ namespace Fennorix.Tests
             Assert.Equal(("Connexion", "Problème de code-barres"), (Title(french), Phone.WaitForDialog("alert").Title));
 
             // A language with no strings: once its (empty) answer has come, the pages stay English.
-            IDictionary<string, string> started = null;
-            var english = StartAndSignIn("Klingon", () => (started ??= App.Translations) != App.Translations);
+            var english = StartAndSignIn("Klingon", () => Phone.Host.Translating.IsCompleted);
             Assert.Equal(("", "Barcode Issue"), (Title(english), Phone.WaitForDialog("alert").Title));
         }
     }

@@ -140,7 +140,10 @@ namespace Fennorix.Tests
             Setting("ScanPrompt", false);
 
             Setting("RepeatScan", true);
+            var admitted = Local("100001").Admitted;
             ScanShows("100001", "Oliver Bennett\nChecked in at");
+            // The re-admit is saved 500 ms after it shows; the check-out scan below must read it.
+            Assert.True(Phone.Eventually(() => Local("100001").Admitted > admitted));
             Setting("RepeatScan", false);
 
             Setting("CheckoutMode", true);
