@@ -383,7 +383,9 @@ namespace Fennorix
                         // on a Task.Run thread pool thread. The lambda captures msg and param,
                         // which are fresh on each iteration.
                         Device.BeginInvokeOnMainThread(async () => {
-                            if (msg.IsEnabled)
+                            // Every poll returns the same message again, so a Blocked page already
+                            // shown stays as it is.
+                            if (msg.IsEnabled && !(Current.MainPage is Blocked) && !(NavPage?.Navigation.NavigationStack.LastOrDefault() is Blocked))
                             {
                                 // An empty block parameter falls back to the translated default
                                 // text.

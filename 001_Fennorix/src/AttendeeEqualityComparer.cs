@@ -11,8 +11,8 @@ namespace Fennorix
     {
         public bool Equals(Attendee x, Attendee y)
         {
-            // Id comparison is ordinal and case-sensitive.
-            return x.Id.Equals(y.Id);
+            // Id comparison is ordinal and case-sensitive; null attendees equal only each other.
+            return ReferenceEquals(x, y) || (x != null && y != null && string.Equals(x.Id, y.Id));
         }
 
         public int GetHashCode(Attendee obj)

@@ -114,14 +114,16 @@ namespace Fennorix
                 }
             }
 
-            // The extra barcode candidates are ORed after the AND without parentheses.
+            // The extra barcode candidates are ORed inside parentheses, so the tag filter applies to
+            // each of them.
             var query = "SELECT " + fieldsToSelect +
-                " FROM Attendee WHERE Barcode IS NOT NULL AND Barcode = '" + EscapeSql(barcode) + "'";
+                " FROM Attendee WHERE Barcode IS NOT NULL AND (Barcode = '" + EscapeSql(barcode) + "'";
 
             if (!(String.IsNullOrWhiteSpace(barcodeString)))
             {
                 query = query + barcodeString;
             }
+            query = query + ")";
 
             if (App.Settings.IsEnabled("ScanFilter"))
             {
@@ -529,13 +531,13 @@ namespace Fennorix
 
                 if (!String.IsNullOrWhiteSpace(tag))
                 {
-                    sql = sql + " AND Tags LIKE '%" + EscapeSql(tag) + ",%'";
-                    sqlAdmitted = sqlAdmitted + " AND Tags LIKE '%" + EscapeSql(tag) + ",%'";
-                    sqlDischarged = sqlDischarged + " AND Tags LIKE '%" + EscapeSql(tag) + ",%'";
-                    sqlPlusOnes = sqlPlusOnes + " AND Tags LIKE '%" + EscapeSql(tag) + ",%'";
+                    sql = sql + " AND (Tags LIKE '%" + EscapeSql(tag) + ",%'";
+                    sqlAdmitted = sqlAdmitted + " AND (Tags LIKE '%" + EscapeSql(tag) + ",%'";
+                    sqlDischarged = sqlDischarged + " AND (Tags LIKE '%" + EscapeSql(tag) + ",%'";
+                    sqlPlusOnes = sqlPlusOnes + " AND (Tags LIKE '%" + EscapeSql(tag) + ",%'";
 
                     // The untagged clause is only added when both ShowUntagged and the caller's
-                    // flag are true.
+                    // flag are true, inside the tag's parentheses so the state filters still apply.
                     if (ShowUntagged & includeShowUntaggedInQuery)
                     {
                         sql = sql + " OR Tags IS NULL";
@@ -543,6 +545,10 @@ namespace Fennorix
                         sqlDischarged = sqlDischarged + " OR Tags IS NULL";
                         sqlPlusOnes = sqlPlusOnes + " OR Tags IS NULL";
                     }
+                    sql = sql + ")";
+                    sqlAdmitted = sqlAdmitted + ")";
+                    sqlDischarged = sqlDischarged + ")";
+                    sqlPlusOnes = sqlPlusOnes + ")";
                 }
 
                 var total = await client.SyncContext.Store.Count(sql, "Attendee");
@@ -737,8 +743,8 @@ namespace Fennorix
         }
 
         /// <summary>
-        /// On any failure this logs the error and returns an empty string. The surrounding quotes
-        /// and backslashes of the JSON string response are trimmed off.
+        /// On any failure this logs the error and returns the event's current tags. The
+        /// surrounding quotes and backslashes of the JSON string response are trimmed off.
         /// </summary>
         public async Task<string> GetEventTags()
         {
@@ -760,6 +766,7 @@ namespace Fennorix
             catch (Exception e)
             {
                 App.Logger.Error(e, "GetEventTags");
+                return App.DataContext.CurrentEvent.PotentialTags;
             }
             return potentialTags.Trim('"', '\\');
         }
@@ -1079,7 +1086,7 @@ namespace Fennorix
                 }
                 else
                 {
-                    App.Events = JsonConvert.DeserializeObject<List<Event>>(App.FileServices.LoadText(Constants.EventListDataPath));
+                    App.Events = JsonConvert.DeserializeObject<List<Event>>(App.FileServices.LoadText(Constants.EventListDataPath)) ?? new List<Event>();
                 }
             }
             catch

@@ -102,9 +102,9 @@ namespace Fennorix
                 // retry does not compete with it.
                 try
                 {
-                    // Cloned again so the retry gets a request object of its own, since one that
-                    // has been sent cannot be sent a second time.
-                    clonedRequest = await CloneRequest(request);
+                    // Cloned again, from the copy taken before the send, so the retry gets a request
+                    // object of its own with the body the original was sent with.
+                    clonedRequest = await CloneRequest(clonedRequest);
 
                     var usernamePrompt = await UserDialogs.Instance.PromptAsync(new PromptConfig
                     {
@@ -145,9 +145,15 @@ namespace Fennorix
 								
                                 // The token response replaces the 401 in response, so whatever the
                                 // retry returns becomes the final result.
+                                response.Dispose();
                                 response = await
                                 client.PostAsync(Constants.TokenAddress, new StringContent(data, Encoding.UTF8, "application/json"));
                             }
+
+							// A refused sign-in, such as a wrong password, is the result; its body
+							// holds no token.
+							if (!response.IsSuccessStatusCode)
+								return response;
 
 							// Reads the "authenticationToken" field from the token endpoint's JSON
 							// body.
@@ -164,6 +170,7 @@ namespace Fennorix
                             clonedRequest.Headers.Add("X-ZUMO-AUTH", accessToken);
 
                             // try again
+							response.Dispose();
 							response = await base.SendAsync(clonedRequest, cancellationToken);
                         }
                     }

@@ -14,6 +14,7 @@ namespace XamSvg.XamForms.Droid
       var bitmap = SvgFactory.GetBitmapFromEmbeddedResource(svg.StartsWith ("res:") ? svg: string.Format("svg/{0}.svg", svg), (int)width, (int)height, SvgColorMapperFactory.FromString(colorMapping));
       var result = new MemoryStream ();
       bitmap.Compress (Android.Graphics.Bitmap.CompressFormat.Png, 85, result);
+      bitmap.Dispose ();
       // Rewind so the caller reads the PNG from its first byte rather than from the end of the
       // written data.
       result.Seek (0, SeekOrigin.Begin);

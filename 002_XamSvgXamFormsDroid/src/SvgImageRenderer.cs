@@ -124,9 +124,8 @@ namespace XamSvg.XamForms.Droid
       if (e.OldElement != null)
         DetachClick();
 
-      // Only the first attach creates the view; when the element is replaced, the existing control
-      // is kept and only its click handler is dropped.
-      if (e.OldElement != null || Element == null)
+      // Each new element gets a view of its own; CreateSvg replaces the control of an old one.
+      if (Element == null)
         return;
 
       CreateSvg(e.NewElement);
@@ -269,6 +268,9 @@ namespace XamSvg.XamForms.Droid
 
 
 
+    // The toolbar-item handler of the last PrepareMenu call, removed by the next one.
+    static PropertyChangedEventHandler preparedToolbarItemChanged;
+
     /// <summary>
     /// Prepares the activity's menu for display.
     /// This allows SVG to come through.
@@ -294,10 +296,10 @@ namespace XamSvg.XamForms.Droid
           activity.InvalidateOptionsMenu();
       };
 
-      // Unsubscribes with a lambda created in this call, which is not the same delegate as any
-      // added by an earlier call.
+      // Unsubscribes the handler added by the previous call, then keeps this call's for the next.
       foreach (var item in toolbarItems)
-        item.PropertyChanged -= toolbarItemChanged;
+        item.PropertyChanged -= preparedToolbarItemChanged;
+      preparedToolbarItemChanged = toolbarItemChanged;
 
       menu.Clear();
 

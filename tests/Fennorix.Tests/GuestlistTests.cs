@@ -76,6 +76,10 @@ namespace Fennorix.Tests
             {
                 Constants.MaxGuestListSize = 100;
             }
+
+            // With no tag list loaded, a name search still lists its untagged guests.
+            Phone.User.Run(() => App.DataContext.CurrentEvent.TagsList = null);
+            Assert.True(Lists("maria", "Maria Rossi"));
         }
 
         [Fact]

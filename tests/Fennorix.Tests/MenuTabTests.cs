@@ -145,7 +145,7 @@ namespace Fennorix.Tests
             Assert.Equal("Press, ", (string)server.Store.FindGuestByBarcode("100004")["Tags"]);
 
             more = Tab<More>();
-            Phone.User.Answer("http://www.google.com/wifi");
+            Phone.User.Answer("http://www.Google.com/wifi");
             more.Press("Public Wifi");
             Assert.Equal("Blocked", Phone.WaitForDialog("alert").Title);
             Phone.User.Answer(server.BaseAddress + "/portal");

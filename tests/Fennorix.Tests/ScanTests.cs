@@ -215,6 +215,7 @@ namespace Fennorix.Tests
         {
             var scan = ScanIn();
             Setting("ManifestMode", true);
+            Phone.User.Run(() => App.DataContext.CurrentEvent.TagsList = null);
             var data = new JObject { ["Kind"] = "fennorix_c", ["FirstName"] = AsyncHelpers.Base64Encode("JANE"), ["LastName"] = AsyncHelpers.Base64Encode("van doe"),
                 ["OtherNames"] = AsyncHelpers.Base64Encode("jd"), ["Email"] = AsyncHelpers.Base64Encode("jane@example.com"),
                 ["AdditionalInfo"] = AsyncHelpers.Base64Encode("Row 3"), ["Tags"] = "Press", ["Barcode"] = "400001" };
@@ -231,6 +232,16 @@ namespace Fennorix.Tests
             Assert.NotEqual(JTokenType.Null, server.Store.FindGuestByBarcode("400001")["Admitted"].Type);
         }
 
+        /// <summary>Adds a barcode mapping with More's developer console.</summary>
+        static void Bmap(string mapping)
+        {
+            Toolbar(Tab<More>(), "Console");
+            var console = Phone.User.WaitForPage<DeveloperConsole>();
+            console.Type("textConsole", "bmap " + mapping);
+            console.Press("Go");
+            Phone.User.Run(() => console.Navigation.PopAsync());
+        }
+
         [Fact]
         public void C6_BarcodeMappingLetsALongerScanMatchItsSubBarcode()
         {
@@ -238,11 +249,7 @@ namespace Fennorix.Tests
             Phone.User.Scan("XX100004YYYY");
             Assert.True(Shows(scan, "No match found XX100004YYYY"));
 
-            Toolbar(Tab<More>(), "Console");
-            var console = Phone.User.WaitForPage<DeveloperConsole>();
-            console.Type("textConsole", "bmap Gate 2 6");
-            console.Press("Go");
-            Phone.User.Run(() => console.Navigation.PopAsync());
+            Bmap("Gate 2 6");
             Phone.User.Scan("XX100004");
 
             Assert.True(Shows(scan, "Maria Rossi\nChecked in at"));
@@ -254,7 +261,7 @@ namespace Fennorix.Tests
         {
             server.Store.InsertRow("Attendee", new JObject { ["EventId"] = EventId.ToString(), ["FirstName"] = "Ivan", ["LastName"] = "Petrov", ["Barcode"] = "100009",
                 ["AdditionalInfo"] = "Crew: radio on channel 2", ["Admitted"] = DateTime.UtcNow });
-            var scan = ScanIn();
+            var scan = ScanIn(user: "Anna@example.com");
             Setting("ContinuousScan", true);
             scan.Press("btnScan");
             var vision = Phone.User.WaitForPage<Vision>();
@@ -312,7 +319,7 @@ namespace Fennorix.Tests
             Assert.True(Showing("Retry or seek assistance", "ImageFail"));
             Assert.True(Phone.Eventually(() => Local("100002").Admitted != null));
 
-            foreach (var code in new[] { "guest", "anna@example.com" })
+            foreach (var code in new[] { "guest", "Anna@example.com" })
             {
                 Assert.IsType<Vision>(Phone.User.WaitForPage<Vision>());
                 vision.Press("AssistButton");
@@ -367,6 +374,8 @@ namespace Fennorix.Tests
             var filter = Phone.User.WaitForPage<Filter>();
             ToggleTag(filter, "listFilter", "VIP", false);
             Phone.User.Run(() => filter.Navigation.PopAsync());
+            // A barcode mapping that also applies to the scan leaves the filter in force.
+            Bmap("Gate 0 6");
 
             Phone.User.Scan("100001");
             Assert.True(Shows(scan, "No match found 100001"));

@@ -42,14 +42,14 @@ namespace Fennorix.Tests
 
         protected Guid EventId => server.Store.GetEvents("anna@example.com").First(x => x.Active).Id;
 
-        protected static string Barcode(string password, Guid eventId, DateTime expires) =>
-            AsyncHelpers.Base64Encode(AsyncHelpers.EncryptDecrypt(JsonConvert.SerializeObject(new { u = "anna@example.com", p = AsyncHelpers.Base64Encode(password), e = eventId.ToString(), t = expires.ToString("o") }), 1436));
+        protected static string Barcode(string password, Guid eventId, DateTime expires, string user = "anna@example.com") =>
+            AsyncHelpers.Base64Encode(AsyncHelpers.EncryptDecrypt(JsonConvert.SerializeObject(new { u = user, p = AsyncHelpers.Base64Encode(password), e = eventId.ToString(), t = expires.ToString("o") }), 1436));
 
         /// <summary>Signs in with a sign-in barcode and waits for the Scan tab.</summary>
-        protected Scan ScanIn(Action prepare = null)
+        protected Scan ScanIn(Action prepare = null, string user = "anna@example.com")
         {
             OpenSignin(prepare: prepare);
-            Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5)));
+            Phone.User.Scan(Barcode("secret1", EventId, DateTime.UtcNow.AddMinutes(5), user));
             Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>(20));
             return (Scan)Phone.User.CurrentPage;
         }

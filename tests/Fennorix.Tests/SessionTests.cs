@@ -52,11 +52,19 @@ namespace Fennorix.Tests
         [Fact]
         public void A2_SignupCreatesTheAccountAndDownloadsItsDemoEvent()
         {
-            Phone.Start(server.BaseAddress);
+            // A refusal with no reason (a back end that has no such address) is an error too.
+            Phone.Start(server.BaseAddress + "/none");
             var signup = Phone.User.WaitForPage<Signup>();
             signup.Type("textName", "Ben");
-            signup.Type("textEmail", "anna@example.com");
+            signup.Type("textEmail", "ben@example.com");
             signup.Type("textPassword", "secret2");
+            signup.Press("btnSignup");
+            Assert.Equal("There was an error creating your account, please try again.", Phone.WaitForDialog("alert").Message);
+            Assert.IsType<Signup>(Phone.User.WaitForPage<Signup>());
+
+            Constants.Endpoint = server.BaseAddress;
+            Phone.User.ClearShown();
+            signup.Type("textEmail", "anna@example.com");
             signup.Press("btnSignup");
             Assert.Equal("Whoops", Phone.WaitForDialog("alert").Title);
 
@@ -155,12 +163,14 @@ namespace Fennorix.Tests
                 App.DataContext.SaveFilters();
             });
             var folder = Phone.Host.Files.Folder;
+            Phone.Host.Files.SaveText(Constants.EventListDataPath, "");
 
             OpenSignin(folder);
             Assert.IsType<Scan>(Phone.User.WaitForPage<Scan>(20));
             Assert.Equal(("anna@example.com", token, "Fennorix Launch Night"), (App.UserManager.Username, App.UserManager.AccessToken, App.DataContext.CurrentEvent.Title));
             Assert.False(App.DataContext.CurrentEvent.TagsList.First(x => x.Name == "VIP").IsSelected);
             Assert.Equal(7, Phone.User.Await(() => App.DataContext.GetAttendeesCountAsync(), 10));
+            Assert.Empty(App.Events);
         }
 
         [Fact]

@@ -45,7 +45,7 @@ namespace Fennorix.Tests
             Expect("Please enter an email address");
             signup.Type("textEmail", "anna@example");
             Expect("Please enter a valid email address");
-            signup.Type("textEmail", "anna@example.com");
+            signup.Type("textEmail", "anna@example.info");
             Expect("Please enter a password");
 
             signup.Press("btnSignin");

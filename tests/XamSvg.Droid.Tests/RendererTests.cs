@@ -67,6 +67,10 @@ public class RendererTests
     image.InputTransparent = false;
     view.PerformClick();
     Assert.Equal(2, clicks);
+
+    // A renderer reused for another image shows that image.
+    renderer.SetElement(new SvgImage { Svg = "res:images.badge" });
+    Assert.Equal((48, 32), (renderer.Control.DrawableWidth, renderer.Control.DrawableHeight));
   }
 
   [Fact]

@@ -87,9 +87,9 @@ namespace Fennorix.Pages {
             // returns at the check above.
             eventsList.SelectedItem = null;
 
-            // On first login there is no current event to compare with, so the switch prompts are
-            // skipped.
-            if (FirstTime) {
+            // On first login, or after its download was cancelled, there is no current event to
+            // compare with, so the switch prompts are skipped.
+            if (FirstTime || App.DataContext.CurrentEvent == null) {
                 await DownloadConfirm(selectedEvent);
                 FirstTime = false;
             } else {
@@ -212,9 +212,8 @@ namespace Fennorix.Pages {
                 // TotalData of zero yields infinity or NaN.
                 var progress = ((double)downloaded / total);
                 var progressToDisplay = Math.Round(progress * 100, 0);
-                // Compares the page's own step counter, not the fetched attendee count, so the
-                // completion text depends on how many updates have arrived.
-                if (Downloaded >= App.DataContext.CurrentEvent.TotalData) {
+                // The completion text follows the fetched attendee count.
+                if (downloaded >= App.DataContext.CurrentEvent.TotalData) {
                     busyIndicator.BusyText = string.Format(Tr["Fennorix_Signin_DownloadComplete"]);
                 } else {
                     busyIndicator.BusyText = string.Format(Tr["Fennorix_Signin_DownloadingXofX"], downloaded, total, progressToDisplay);

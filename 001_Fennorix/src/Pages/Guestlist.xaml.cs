@@ -202,20 +202,20 @@ namespace Fennorix.Pages
         {
             searchTextOverride = "::in";
 
-            PopulateList();
+            TaskUtilities.FireAndForgetSafeAsync(PopulateList());
         }
 
         void NotArrivedClicked(object sender, EventArgs e)
         {
             searchTextOverride = "::out";
-            PopulateList();
+            TaskUtilities.FireAndForgetSafeAsync(PopulateList());
         }
 
         void AllClicked(object sender, EventArgs e)
         {
             searchTextOverride = "";
 
-            PopulateList();
+            TaskUtilities.FireAndForgetSafeAsync(PopulateList());
         }
 
         async Task AppearingAsync()
@@ -363,18 +363,19 @@ namespace Fennorix.Pages
 
             List<Attendee> attendees;
 
+            // TagsList is read by every search and counted further down, so a missing list is
+            // replaced by an empty one before it is read.
+            if (App.DataContext.CurrentEvent.TagsList == null)
+            {
+                App.DataContext.CurrentEvent.TagsList = new List<Tag>();
+            }
+
             if (showAllGuests)
             {
                 // In show-all mode an empty search lists every guest and returns early; any
                 // non-empty text falls through to the ordinary search below.
                 if (string.IsNullOrWhiteSpace(currentSearchText) || currentSearchText.Trim().Length < 1)
                 {
-                    // TagsList is counted further down, so a missing list is replaced by an empty
-                    // one before it is read.
-                    if (App.DataContext.CurrentEvent.TagsList == null)
-                    {
-                        App.DataContext.CurrentEvent.TagsList = new List<Tag>();
-                    }
                     attendees = new List<Attendee>();
                     attendees = await Task.Run(() => App.DataContext.GetAttendees(SearchFlags.All));
                     // Same cap check as the search path: exactly MaxGuestListSize rows means more

@@ -154,7 +154,7 @@ namespace Fennorix.Pages
 
         async Task PublicWifi()
         {
-            // Matching is a case-sensitive substring test on the entered text, so any URL
+            // Matching is a case-insensitive substring test on the entered text, so any URL
             // containing one of these words, in any position, is refused.
             string[] blockList = new string[] { "google", "facebook", "twitter", "instagram", "pinterest" };
 
@@ -165,7 +165,7 @@ namespace Fennorix.Pages
             {
                 foreach(string sss in blockList)
                 {
-                    if (retVal.Text.Contains(sss))
+                    if (retVal.Text.ToLower().Contains(sss))
                     {
                         await DisplayAlert(Tr["Fennorix_More_Blocked"], Tr["Fennorix_More_PageIsBlocked"], Tr["Fennorix_General_OK"]);
                         return;

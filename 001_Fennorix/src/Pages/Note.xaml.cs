@@ -48,9 +48,10 @@ namespace Fennorix.Pages {
         }
 
         public void Note_Selected(object sender, SelectedItemChangedEventArgs e) {
-            // Casts without a null check, so a cleared selection would push a detail page with a
-            // null message.
+            // A cleared selection (the list reloaded) carries no message and opens nothing.
             var message = (Message)e.SelectedItem;
+            if (message == null)
+                return;
             Navigation.PushAsync(new NoteDetail(message));
         }
     }

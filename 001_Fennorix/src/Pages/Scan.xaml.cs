@@ -593,7 +593,7 @@ namespace Fennorix.Pages
             {
                 if (attendee.Admitted != null)
                 {
-                    scanBackColor.BackgroundColor = Color.FromHex(successColor);
+                    scanBackColor.BackgroundColor = Color.FromHex(failColor);
 
                     attendee.AddHistory("Attendee already checked in at " + attendee.AdmittedInfo);
                     App.Logger.Verbose("Attendee (" + attendee.Barcode + ") already checked in at " + attendee.AdmittedInfo, "CheckinGuest");
@@ -832,10 +832,10 @@ namespace Fennorix.Pages
                     App._attendee(attendee);
                 }
 
-                // Admitted and FirstAdmitted are both set to now on every check-in. When repeat
-                // scanning allows a re-admit, FirstAdmitted is overwritten as well.
+                // Admitted is set to now on every check-in; FirstAdmitted keeps the first one when
+                // repeat scanning allows a re-admit.
                 attendee.Admitted = DateTime.Now;
-                attendee.FirstAdmitted = DateTime.Now;
+                attendee.FirstAdmitted = attendee.FirstAdmitted ?? DateTime.Now;
                 
                 attendee.AddHistory("Attendee checked in (scan)");
 
@@ -1069,9 +1069,8 @@ namespace Fennorix.Pages
                 attendee.AddTag(App.Settings.GetValue("Location"));
             }
 
-            // Unlike CheckinGuest, this has no null check on TagsList, so the event must have a
-            // tag list here.
-            if (App.DataContext.CurrentEvent.TagsList.Any(x => x.IsUsedInTaggingMode == true))
+            // As in CheckinGuest, an event with no tag list adds no tagging-mode tags.
+            if (App.DataContext.CurrentEvent.TagsList != null && App.DataContext.CurrentEvent.TagsList.Any(x => x.IsUsedInTaggingMode == true))
             {
                 foreach (Fennorix.Model.DataObjects.Tag tag in App.DataContext.CurrentEvent.TagsList.Where(x => x.IsUsedInTaggingMode == true))
                 {

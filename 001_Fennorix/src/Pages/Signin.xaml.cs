@@ -262,7 +262,7 @@ namespace Fennorix.Pages
 					double prgressFloat = (double)downloaded / total;
 					double progressPercentege = Math.Round(prgressFloat * 100);
 
-					if (Downloaded >= App.DataContext.CurrentEvent.TotalData)
+					if (downloaded >= App.DataContext.CurrentEvent.TotalData)
 					{
 						busyIndicator.BusyText = string.Format(Tr["Fennorix_Signin_DownloadComplete"]);
 					}
@@ -721,7 +721,7 @@ namespace Fennorix.Pages
 
 				totalDownloaded += 450;
 
-				progressBar.Progress = totalDownloaded;
+				progressBar.Progress = (double)(totalDownloaded / totalToDownload);
 			}
 
 			App.IsDemo = true;
@@ -1096,6 +1096,7 @@ namespace Fennorix.Pages
 
 			if (!DeviceInfo.Connectivity.IsInternetAvailable) {
 				await this.DisplayAlert(Tr["Fennorix_Signin_Network"], Tr["Fennorix_Signin_CheckConnection"], Tr["Fennorix_General_OK"]);
+				App.BarcodeScanned += BarcodeScanCallback;
 				return;
 			}
 

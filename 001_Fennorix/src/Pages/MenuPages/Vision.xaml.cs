@@ -87,10 +87,9 @@ namespace Fennorix.Pages.MenuPages
          AssistButton.IsVisible = false;
        }
 
-       // && binds tighter than ||, so this reads SelfCheckin || (ContinuousScan &&
-       // !isSignInBarcode). With SelfCheckin on, the three-row status layout is built even for a
-       // sign-in scan.
-       if (App.Settings.IsEnabled("SelfCheckin") || App.Settings.IsEnabled("ContinuousScan") && !isSignInBarcode)
+       // Self-checkin or continuous scan builds the three-row status layout; a sign-in scan always
+       // takes the single-scan branch.
+       if ((App.Settings.IsEnabled("SelfCheckin") || App.Settings.IsEnabled("ContinuousScan")) && !isSignInBarcode)
        {
          if (Device.RuntimePlatform == "Android") 
          {
@@ -172,10 +171,11 @@ namespace Fennorix.Pages.MenuPages
          });   
        }
 
-       // The icon state is tracked locally and starts off. The UtilitiesService call only toggles,
-       // so this flag and the real torch state stay in step only if the torch really is off when
-       // the page opens.
-       bool isFlashOn = false;
+       // The icon state is tracked locally and starts as the camera opens the torch. The
+       // UtilitiesService call only toggles, so this flag follows the real torch state.
+       bool isFlashOn = CameraView.DefaultTorchOn;
+       if (isFlashOn)
+          flash.Source = "flashbuttonon.png";
                                      
        // A front camera has no flash to drive, so the toggle is hidden.
        if (App.Settings.IsEnabled("IsFrontFacing"))

@@ -73,12 +73,13 @@ namespace Fennorix.Pages.Slides
 					}
 
 					// Only 201 Created counts as success; any other status returns the response
-					// body as the message.
+					// body as the message, or "error" when the body is empty.
 					if (response.StatusCode != System.Net.HttpStatusCode.Created)
 					{
 						App.Logger.Verbose (response.StatusCode.ToString (), "CreateAccount");
 						// return error message (user creation error)
-						return await response.Content.ReadAsStringAsync ();
+						var message = await response.Content.ReadAsStringAsync ();
+						return string.IsNullOrWhiteSpace (message) ? "error" : message;
 					}
 				}
 

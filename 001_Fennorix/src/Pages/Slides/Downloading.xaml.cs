@@ -80,7 +80,16 @@ namespace Fennorix.Pages.Slides
 
             App.LoggingServices.AttachLoggerWithId (App.UserManager.Username);
 
-            // First throws if the downloaded event list is empty.
+            // An account with no events is told so and goes back.
+            if (events.Count == 0)
+            {
+                await DisplayAlert("Oops", "No events found", "OK");
+                if (this.Navigation.NavigationStack.Count > 0)
+                {
+                    await App.NavPage.PopAsync();
+                }
+                return;
+            }
             await DownloadEvent (events.First());
 
         }

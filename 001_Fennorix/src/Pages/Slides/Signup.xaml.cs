@@ -56,7 +56,7 @@ namespace Fennorix.Pages.Slides
                 await DisplayAlert("Required", "Please enter an email address", "OK");
                 return;
             }
-            else if (!Regex.Match(textEmail.Text, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$").Success)
+            else if (!Regex.Match(textEmail.Text, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$").Success)
             {
                 await DisplayAlert("Invalid email", "Please enter a valid email address", "OK");
                 return;

@@ -23,8 +23,7 @@ namespace Fennorix.Pages.MenuPages.SelfService
     }
 
     /// <summary>
-    /// The unlock code is the signed-in username. The entry is lowercased before comparing, so a
-    /// username with any upper-case letters can never match.
+    /// The unlock code is the signed-in username, compared without regard to case.
     /// </summary>
     private async void Handle_Clicked(object sender, System.EventArgs e)
     {
@@ -37,7 +36,7 @@ namespace Fennorix.Pages.MenuPages.SelfService
 
       if(App.UserManager.Username != null &&
          entryCode.Text != null &&
-         entryCode.Text.ToLower() == App.UserManager.Username)
+         entryCode.Text.ToLower() == App.UserManager.Username.ToLower())
       {
          // The modal must be popped first. The second pop then removes the page under it, leaving
          // self-service mode.
