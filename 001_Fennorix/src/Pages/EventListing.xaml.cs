@@ -36,7 +36,6 @@ namespace Fennorix.Pages {
         private Action callback;
 
         private double CurrentProgress;
-        private int Downloaded;
         public EventListing(Action callback) {
 
             InitializeComponent();
@@ -142,7 +141,6 @@ namespace Fennorix.Pages {
             // times.
             EventRaiser.DownloadCompleted -= AppDataContextDownloadCompleted;
             EventRaiser.DownloadCompleted += AppDataContextDownloadCompleted;
-            Downloaded = 0;
             progressBar.IsVisible = true;
             busyIndicator.IsVisible = true;
             btnCancel.IsVisible = true;
@@ -218,9 +216,6 @@ namespace Fennorix.Pages {
                 } else {
                     busyIndicator.BusyText = string.Format(Tr["Fennorix_Signin_DownloadingXofX"], downloaded, total, progressToDisplay);
                 }
-                // Advances once per progress event by a fixed step, independent of how many
-                // attendees actually arrived.
-                Downloaded += Constants.TotalDataIncrementToDownload;
                 App.Logger.Verbose("Downloading " + downloaded.ToString(), "AppProgressUpdated");
                 CurrentProgress = progress;
                 progressBar.Progress = CurrentProgress;

@@ -23,11 +23,6 @@ namespace Fennorix.Pages
 		double CurrentProgress = 0; 
 
 		/// <summary>
-		/// The downloaded.
-		/// </summary>
-		int Downloaded = 0;
-
-		/// <summary>
 		/// The tr.
 		/// </summary>
 		IDictionary<string, string> Tr { get; set; }
@@ -270,8 +265,6 @@ namespace Fennorix.Pages
 					{
 						busyIndicator.BusyText = string.Format(Tr["Fennorix_Signin_DownloadingXofX"], downloaded, total, progressPercentege);
 					}
-
-					Downloaded += Constants.TotalDataIncrementToDownload;
 
 					App.Logger.Verbose("Downloading " + downloaded);
 
