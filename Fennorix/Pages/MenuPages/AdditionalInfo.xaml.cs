@@ -46,7 +46,7 @@ namespace Fennorix.Pages.MenuPages
             // between them is not saved as a change.
             if (this.attendee.AdditionalInfo == AdditionalInfoEditor.Text || (string.IsNullOrWhiteSpace(this.attendee.AdditionalInfo) && string.IsNullOrWhiteSpace(AdditionalInfoEditor.Text)))
             {
-                App.Logger.Verbose(string.Format("No changes for additional info"), "OnDisappearing");
+                App.Logger.Verbose("No changes for additional info", "OnDisappearing");
 
                 base.OnDisappearing();
                 return;
