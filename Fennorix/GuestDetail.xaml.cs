@@ -116,10 +116,10 @@ namespace Fennorix
             {
                 attendeeImage.IsVisible = true;
                 // Throws FormatException if Image is not valid Base64.
-                byte[] Base64Stream = Convert.FromBase64String(attendee.Image);
+                byte[] imageBytes = Convert.FromBase64String(attendee.Image);
                 // The factory builds a fresh MemoryStream over the same bytes on each call, so the
                 // image can be loaded again.
-                attendeeImage.Source = ImageSource.FromStream(() => new MemoryStream(Base64Stream));
+                attendeeImage.Source = ImageSource.FromStream(() => new MemoryStream(imageBytes));
             }
             else
             {
@@ -177,8 +177,8 @@ namespace Fennorix
             }
 
             // The delete button sits in a tag row, and its BindingContext is that row's Tag.
-            Button Button = (Button)sender;
-            Tag tag = Button.BindingContext as Tag;
+            Button button = (Button)sender;
+            Tag tag = button.BindingContext as Tag;
 
             // Confirm
             var confirmConfig = new ConfirmConfig()
@@ -218,7 +218,7 @@ namespace Fennorix
         private async Task AppearingAsync()
         {
             // Set buttons
-            buttonUndoCheckin.IsVisible = (attendee.Admitted.HasValue ? true : false);
+            buttonUndoCheckin.IsVisible = attendee.Admitted.HasValue;
             // Three states. Admitted and discharged shows "Undo check out" in red. Admitted only
             // shows "Check out". Not admitted shows "Check in".
             buttonCheckToggle.Text = (attendee.Admitted.HasValue && attendee.Discharged.HasValue ? Tr["Fennorix_GuestDetail_UndoCheckout"] : (attendee.Admitted.HasValue ? Tr["Fennorix_GuestDetail_Checkout"] : Tr["Fennorix_GuestDetail_Checkin"]));
@@ -249,7 +249,7 @@ namespace Fennorix
                 App.IsRegistering = false;
             }
 
-            labelIsGroup.IsVisible = (attendee.IsGroup ? true : false);
+            labelIsGroup.IsVisible = attendee.IsGroup;
             // PlusOnes counts guests besides this one. Three plus ones shows "Group of 4".
             if (attendee.IsGroup)
                 labelIsGroup.Text = String.Format(Tr["Fennorix_GuestDetail_GroupOf"], attendee.PlusOnes + 1);
@@ -385,15 +385,17 @@ namespace Fennorix
 
                 // Field order is positional and must match whatever reads the card. Free-text
                 // fields are Base64 encoded. Tags and barcode are written as they are.
-                var registerPacket = JsonConvert.SerializeObject(new j<string, string, string, string, string, string, string, string>(
-                        "fennorix_c",
-                        AsyncHelpers.Base64Encode(attendee.FirstName),
-                        AsyncHelpers.Base64Encode(attendee.LastName),
-                        AsyncHelpers.Base64Encode(attendee.OtherNames),
-                        AsyncHelpers.Base64Encode(attendee.Email),
-                        AsyncHelpers.Base64Encode(attendee.AdditionalInfo),
-                        attendee.TagsListFormatted,
-                        attendee.Barcode));
+                var registerPacket = JsonConvert.SerializeObject(new
+                    {
+                        Kind = "fennorix_c",
+                        FirstName = AsyncHelpers.Base64Encode(attendee.FirstName),
+                        LastName = AsyncHelpers.Base64Encode(attendee.LastName),
+                        OtherNames = AsyncHelpers.Base64Encode(attendee.OtherNames),
+                        Email = AsyncHelpers.Base64Encode(attendee.Email),
+                        AdditionalInfo = AsyncHelpers.Base64Encode(attendee.AdditionalInfo),
+                        Tags = attendee.TagsListFormatted,
+                        Barcode = attendee.Barcode
+                    });
 
                 // The whole packet, including the guest's personal details, is written to the
                 // verbose log.

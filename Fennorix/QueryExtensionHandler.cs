@@ -9,9 +9,7 @@ using Acr.UserDialogs;
 using Newtonsoft.Json;
 using Fennorix.Pages;
 using Xamarin.Forms;
-using Extensions = Newtonsoft.Json.Linq.Extensions;
-using JObject = Newtonsoft.Json.Linq.JObject;
-using JToken = Newtonsoft.Json.Linq.JToken;
+using Newtonsoft.Json.Linq;
 
 namespace Fennorix
 {
@@ -47,9 +45,9 @@ namespace Fennorix
 
             if (page is EventListing)
             {
-                var signin = page as EventListing;
-                ProgressUpdated += signin.AppProgressUpdated;
-                subscribers.Add(signin);
+                var eventListing = page as EventListing;
+                ProgressUpdated += eventListing.AppProgressUpdated;
+                subscribers.Add(eventListing);
             }
         }
 
@@ -157,7 +155,7 @@ namespace Fennorix
 
 							// Reads the "authenticationToken" field from the token endpoint's JSON
 							// body.
-							string accessToken = Extensions.Value<string>((IEnumerable<JToken>)((JObject)JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync())).SelectToken("authenticationToken"));
+							string accessToken = ((JObject)JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync())).SelectToken("authenticationToken").Value<string>();
                             
                             App.UserManager.AccessToken = accessToken;
                             // The mobile client's user gets the new token too, so requests built

@@ -12,13 +12,10 @@ using Android.Views.Animations;
 using Java.Lang;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
-using MenuItem = Android.Views.IMenuItem;
 using XFormsMenuItem = Xamarin.Forms.MenuItem;
 using XamSvg.Shared.Cross;
 using System.Reflection;
 
-using IAction=Android.Views.ActionMode.ICallback;
-using Canvas = Xamarin.Forms.Platform.Android.FormsApplicationActivity;
 using Android;
 
 [assembly: ExportRenderer(typeof(XamSvg.XamForms.SvgImage), typeof(XamSvg.XamForms.Droid.SvgImageRenderer))]
@@ -214,7 +211,7 @@ namespace XamSvg.XamForms.Droid
 
         // Inner size comes from the loaded drawable's dimensions and is set after
         // SetNativeControl.
-        element.SetInnerSize(new Xamarin.Forms.Size((double)svg.DrawableWidth, (double)svg.DrawableHeight));
+        element.SetInnerSize(new Xamarin.Forms.Size(svg.DrawableWidth, svg.DrawableHeight));
         svg.IsHighlightOnPressedEnabled = element.IsHighlightEnabled;
         svg.IsSelectionEnabled = element.IsSelectionEnabled;
 
@@ -255,7 +252,7 @@ namespace XamSvg.XamForms.Droid
         this.callback = callback;
       }
 
-      public bool OnMenuItemClick(MenuItem item)
+      public bool OnMenuItemClick(IMenuItem item)
       {
         callback();
         return true;
@@ -280,8 +277,8 @@ namespace XamSvg.XamForms.Droid
     {
       // Reads non-public fields of the forms activity by name; if any name is absent the lookup
       // returns null and the following calls throw.
-      var canvasExtension = typeof(FormsApplicationActivity).GetField("canvas", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(activity);
-      var tracker = canvasExtension.GetType().GetField("toolbarTracker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(canvasExtension);
+      var platform = typeof(FormsApplicationActivity).GetField("canvas", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(activity);
+      var tracker = platform.GetType().GetField("toolbarTracker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform);
       var toolbarItems = (tracker.GetType().GetProperty("ToolbarItems", BindingFlags.GetField | BindingFlags.Public | BindingFlags.Instance).GetValue(tracker) as IEnumerable<ToolbarItem>).ToList();
 
       PropertyChangedEventHandler toolbarItemChanged = (s, e) =>
@@ -304,8 +301,8 @@ namespace XamSvg.XamForms.Droid
       menu.Clear();
 
       // With the title area hidden the menu is left empty after clearing.
-      var _shouldShowActionBarTitleArea = (bool)canvasExtension.GetType().GetMethod("ShouldShowActionBarTitleArea", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(canvasExtension, new object[0]);
-      if (!_shouldShowActionBarTitleArea)
+      var shouldShowActionBarTitleArea = (bool)platform.GetType().GetMethod("ShouldShowActionBarTitleArea", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(platform, new object[0]);
+      if (!shouldShowActionBarTitleArea)
         return;
 
       foreach (var item in toolbarItems)

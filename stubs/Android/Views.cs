@@ -55,13 +55,6 @@ namespace Android.Views
     void Clear();
   }
 
-  public abstract class ActionMode : Java.Lang.Object
-  {
-    public interface ICallback
-    {
-    }
-  }
-
   /// <summary>The options menu an activity shows.</summary>
   public class MenuBuilder : Java.Lang.Object, IMenu
   {

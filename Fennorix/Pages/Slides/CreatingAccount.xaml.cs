@@ -58,7 +58,7 @@ namespace Fennorix.Pages.Slides
 			{
 				using (var client = new HttpClient ()) {
 					client.DefaultRequestHeaders.Accept.Add (new MediaTypeWithQualityHeaderValue ("application/json"));
-					var login = new LoginCredentials<string, string, string> (name, email, password);
+					var login = new { name, username = email, password };
 					App.Logger.Verbose ("Signing up with username " + login.username, "CreateAccount");
 					string json = JsonConvert.SerializeObject (login);
 
