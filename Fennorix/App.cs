@@ -280,7 +280,7 @@ namespace Fennorix
             }
         }
 
-        public static System.Action<Attendee> _attendee;
+        public static System.Action<Attendee> ScanListener;
 
 
         #region Hearbeat & Sync
@@ -584,12 +584,12 @@ namespace Fennorix
             }
         }
 
-        public static void Scanned(string barcode, Action<Attendee> attendee = null)
+        public static void Scanned(string barcode, Action<Attendee> listener = null)
         {
             // A callback is stored only when one is supplied, so a later scan without a callback
             // reuses the last one.
-            if (attendee != null)
-                _attendee = attendee;
+            if (listener != null)
+                ScanListener = listener;
 
             Logger.Verbose("Barcode scanned (" + barcode + ")", "Scanned");
             if (BarcodeScanned != null)

@@ -45,14 +45,6 @@ namespace Fennorix
         {
         }
 
-        public IMobileServiceClient DataContextClient
-        {
-            get
-            {
-                return client;
-            }
-        }
-
         /// <summary>
         /// Doubles single quotes so a value can sit inside a quoted SQL literal, e.g. O'Neil
         /// becomes O''Neil. A null value stays null.

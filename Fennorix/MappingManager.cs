@@ -17,7 +17,7 @@ namespace Fennorix
         {
             // Single quotes in the label are doubled so the text stays inside its SQL string
             // literal.
-            return App.DataContext.DataContextClient.SyncContext.Store.ExecuteSql<Mapping>(String.Format("INSERT INTO Mapping VALUES ('{0}', '{1}', {2}, {3})", Guid.NewGuid().ToString(), EscapeSql(label), start, end));
+            return App.DataContext.Client.SyncContext.Store.ExecuteSql<Mapping>(String.Format("INSERT INTO Mapping VALUES ('{0}', '{1}', {2}, {3})", Guid.NewGuid().ToString(), EscapeSql(label), start, end));
         }
 
         /// <summary>
@@ -27,8 +27,8 @@ namespace Fennorix
         {
             // The label is compared against the lower-cased stored label, so callers pass it in
             // lower case.
-            var mapping = await App.DataContext.DataContextClient.SyncContext.Store.ExecuteSql<Mapping>(String.Format("SELECT * FROM Mapping WHERE LOWER(Label) = '{0}'", EscapeSql(label)));
-            await App.DataContext.DataContextClient.SyncContext.Store.ExecuteSql<Mapping>(String.Format("DELETE FROM Mapping WHERE LOWER(Label) = '{0}'", EscapeSql(label)));
+            var mapping = await App.DataContext.Client.SyncContext.Store.ExecuteSql<Mapping>(String.Format("SELECT * FROM Mapping WHERE LOWER(Label) = '{0}'", EscapeSql(label)));
+            await App.DataContext.Client.SyncContext.Store.ExecuteSql<Mapping>(String.Format("DELETE FROM Mapping WHERE LOWER(Label) = '{0}'", EscapeSql(label)));
 
             if (mapping.Count > 0)
             {
@@ -41,12 +41,12 @@ namespace Fennorix
         public static Task DeleteAllMappings()
         {
             // VACUUM runs after the delete to shrink the database file.
-            return App.DataContext.DataContextClient.SyncContext.Store.ExecuteSql<Mapping>("DELETE FROM Mapping; VACUUM");
+            return App.DataContext.Client.SyncContext.Store.ExecuteSql<Mapping>("DELETE FROM Mapping; VACUUM");
         }
 
         public static Task<List<Mapping>> GetMappings()
         {
-            return App.DataContext.DataContextClient.SyncContext.Store.ExecuteSql<Mapping>("SELECT * FROM Mapping");
+            return App.DataContext.Client.SyncContext.Store.ExecuteSql<Mapping>("SELECT * FROM Mapping");
         }
 
         /// <summary>

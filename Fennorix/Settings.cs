@@ -223,10 +223,10 @@ namespace Fennorix
             App.Logger.Verbose("Updating " + key + " to " + value);
             if (Current.Store != null)
             {
-                var settings = Current.Store.FirstOrDefault(x => x.Name == key);
-                if (settings != null)
+                var setting = Current.Store.FirstOrDefault(x => x.Name == key);
+                if (setting != null)
                 {
-                    settings.Value = value;
+                    setting.Value = value;
                     Save();
                 }
             }
@@ -236,10 +236,10 @@ namespace Fennorix
             App.Logger.Verbose("Set enabled " + key + " to " + isEnabled);
             if (Current.Store != null)
             {
-                var test = Current.Store.FirstOrDefault(x => x.Name == key);
-                if (test != null)
+                var setting = Current.Store.FirstOrDefault(x => x.Name == key);
+                if (setting != null)
                 {
-                    test.IsEnabled = isEnabled;
+                    setting.IsEnabled = isEnabled;
                     Save();
                 }
             }
@@ -251,10 +251,10 @@ namespace Fennorix
         /// </summary>
         public string GetValue(string key)
         {
-            var test = Current.Store.FirstOrDefault(x => x.Name == key);
-            if (test != null && !string.IsNullOrWhiteSpace(test.Value))
+            var setting = Current.Store.FirstOrDefault(x => x.Name == key);
+            if (setting != null && !string.IsNullOrWhiteSpace(setting.Value))
             {
-                return test.Value;
+                return setting.Value;
             }
             return string.Empty;
         }
@@ -263,20 +263,20 @@ namespace Fennorix
         /// </summary>
         public bool IsEnabled(string key)
         {
-            var test = false;
+            var enabled = false;
             try
             {
                 if (Current == null)
                 {
                     return false;
                 }
-                test = Current.Store.Any(x => x.Name == key && x.IsEnabled);
+                enabled = Current.Store.Any(x => x.Name == key && x.IsEnabled);
             }
             catch(Exception e)
             {
                 App.Logger.Error(e);
             }
-            return test;
+            return enabled;
         }
 
         /// <summary>
@@ -285,8 +285,8 @@ namespace Fennorix
         public void Update(string key, bool value)
         {
             App.Logger.Verbose("Updating " + key + " to " + value);
-            var test = Current.Store.FirstOrDefault(x => x.Name == key);
-            test.IsEnabled = value;
+            var setting = Current.Store.FirstOrDefault(x => x.Name == key);
+            setting.IsEnabled = value;
             Save();
         }
 

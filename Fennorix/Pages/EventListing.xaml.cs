@@ -54,8 +54,7 @@ namespace Fennorix.Pages {
             App.IsSignedOut = true;
 
             if (App.Events != null && App.Events.Count > 0) {
-                var temp = App.Events;
-                eventsList.ItemsSource = temp;
+                eventsList.ItemsSource = App.Events;
             }
         }
 
@@ -208,7 +207,7 @@ namespace Fennorix.Pages {
                 var total = Convert.ToDouble(App.DataContext.CurrentEvent.TotalData);
                 // Fraction for the bar, e.g. 250 of 1000 attendees gives 0.25 and shows 25%; a
                 // TotalData of zero yields infinity or NaN.
-                var progress = ((double)downloaded / total);
+                var progress = downloaded / total;
                 var progressToDisplay = Math.Round(progress * 100, 0);
                 // The completion text follows the fetched attendee count.
                 if (downloaded >= App.DataContext.CurrentEvent.TotalData) {

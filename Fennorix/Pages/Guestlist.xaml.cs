@@ -476,8 +476,8 @@ namespace Fennorix.Pages
 
             // Fewer selected tags than tags means a filter is active; with zero results the
             // message asks staff to loosen it.
-            var tagsCount2 = App.DataContext.CurrentEvent.TagsList.Count(x => x.IsSelected);
-            if (tagsCount2 < App.DataContext.CurrentEvent.TagsList.Count)
+            var selectedTagsCount = App.DataContext.CurrentEvent.TagsList.Count(x => x.IsSelected);
+            if (selectedTagsCount < App.DataContext.CurrentEvent.TagsList.Count)
             {
                 lblFilterMessage.Text = attendees.Count == 0 ? Tr["Fennorix_GuestList_AdjustFilters"] : Tr["Fennorix_GuestList_FiltersApplied"];
                 lblFilterMessage.IsVisible = true;

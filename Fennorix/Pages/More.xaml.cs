@@ -163,9 +163,9 @@ namespace Fennorix.Pages
             
             if (retVal.Ok)
             {
-                foreach(string sss in blockList)
+                foreach(string blockedWord in blockList)
                 {
-                    if (retVal.Text.ToLower().Contains(sss))
+                    if (retVal.Text.ToLower().Contains(blockedWord))
                     {
                         await DisplayAlert(Tr["Fennorix_More_Blocked"], Tr["Fennorix_More_PageIsBlocked"], Tr["Fennorix_General_OK"]);
                         return;
@@ -173,14 +173,14 @@ namespace Fennorix.Pages
                 }
                 // The entered text is used as the web view source without further checks beyond
                 // the block list.
-                var wb = new WebView()
+                var webView = new WebView()
                 {
                     Source = retVal.Text
                 };
                 await this.Navigation.PushAsync(
                     new ContentPage()
                     {
-                        Content = wb
+                        Content = webView
                     }
                 );
             }

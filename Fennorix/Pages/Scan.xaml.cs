@@ -116,31 +116,31 @@ namespace Fennorix.Pages
 
                 actionSheetConfig.Add(Tr["Fennorix_Scan_SearchBarcode"], async () =>
                 {
-                    var config = await UserDialogs.Instance.PromptAsync(new PromptConfig
+                    var result = await UserDialogs.Instance.PromptAsync(new PromptConfig
                     {
                         Title = Tr["Fennorix_Scan_EnterBarcode"],
                         Text = "",
                         IsCancellable = true
                     });
 
-                    if (config.Ok && !string.IsNullOrWhiteSpace(config.Text))
+                    if (result.Ok && !string.IsNullOrWhiteSpace(result.Text))
                     {
-                        await FindBarcode(config.Text);
+                        await FindBarcode(result.Text);
                     }
                 });
 
                 actionSheetConfig.Add(Tr["Fennorix_Scan_SearchCustomer"], async () =>
                 {
-                    var config = await UserDialogs.Instance.PromptAsync(new PromptConfig
+                    var result = await UserDialogs.Instance.PromptAsync(new PromptConfig
                     {
                         Title = Tr["Fennorix_Scan_EnterNameInitials"],
                         Text = "",
                         IsCancellable = true
                     });
 
-                    if (config.Ok && !string.IsNullOrWhiteSpace(config.Text))
+                    if (result.Ok && !string.IsNullOrWhiteSpace(result.Text))
                     {
-                        await Search(config.Text);
+                        await Search(result.Text);
                     }
                 });
                 UserDialogs.Instance.ActionSheet(actionSheetConfig);
@@ -512,11 +512,11 @@ namespace Fennorix.Pages
 
                 scanBackColor.BackgroundColor = Color.FromHex(failColor);
 
-                // App._attendee is an optional listener that is told about each scan result. It
+                // App.ScanListener is an optional listener that is told about each scan result. It
                 // receives null when there is no match.
-                if (App._attendee != null)
+                if (App.ScanListener != null)
                 {
-                    App._attendee(null);
+                    App.ScanListener(null);
                 }
                 App.AudioPlayer.PlayError();
                 labelStatus.Text = string.Format(Tr["Fennorix_Scan_NoMatch"], foundBarcode);
@@ -580,7 +580,7 @@ namespace Fennorix.Pages
                         return;
                     }
 
-                    attendee.AddHistory(string.Format("Overriding and checking in guest"));
+                    attendee.AddHistory("Overriding and checking in guest");
                 }
             }
 
@@ -603,9 +603,9 @@ namespace Fennorix.Pages
                     App.AudioPlayer.PlayError();
                     labelStatus.Text = string.Format(Tr["Fennorix_Scan_BarcodeAlreadyIn"], attendee.Barcode, attendee.AdmittedInfo);
 
-                    if (App._attendee != null)
+                    if (App.ScanListener != null)
                     {
-                        App._attendee(attendee);
+                        App.ScanListener(attendee);
                     }
 
                     await Task.Delay(500);
@@ -627,9 +627,9 @@ namespace Fennorix.Pages
                     imageStatus.ColorMapping = "000000=FFd04444";
                     App.AudioPlayer.PlayError();
 
-                    if (App._attendee != null)
+                    if (App.ScanListener != null)
                     {
-                        App._attendee(attendee);
+                        App.ScanListener(attendee);
                     }
 
                     labelStatus.Text = string.Format(Tr["Fennorix_Scan_BarcodeAlreadyOut"], attendee.Barcode, attendee.DischargedInfo);
@@ -651,9 +651,9 @@ namespace Fennorix.Pages
                     imageStatus.ColorMapping = "000000=FFd04444";
                     App.AudioPlayer.PlayError();
 
-                    if (App._attendee != null)
+                    if (App.ScanListener != null)
                     {
-                        App._attendee(attendee);
+                        App.ScanListener(attendee);
                     }
 
                     labelStatus.Text = string.Format(Tr["Fennorix_Scan_BarcodeNotCheckedIn"], attendee.Barcode, attendee.DischargedInfo);
@@ -677,9 +677,9 @@ namespace Fennorix.Pages
                 imageStatus.ColorMapping = "000000=FFFFA500";
                 App.AudioPlayer.PlayError();
 
-                if (App._attendee != null)
+                if (App.ScanListener != null)
                 {
-                    App._attendee(attendee);
+                    App.ScanListener(attendee);
                 }
 
                 labelStatus.Text = string.Format(Tr["Fennorix_Scan_Blocked"], attendee.BlockedInfo, attendee.FirstName, attendee.LastName, attendee.BlockedReason);
@@ -778,9 +778,9 @@ namespace Fennorix.Pages
                 imageStatus.ColorMapping = "000000=FF54925b";
                 App.AudioPlayer.PlaySuccess();
 
-                if (App._attendee != null)
+                if (App.ScanListener != null)
                 {
-                    App._attendee(attendee);
+                    App.ScanListener(attendee);
                 }
 
                 attendee.Discharged = DateTime.Now;
@@ -827,9 +827,9 @@ namespace Fennorix.Pages
                 imageStatus.ColorMapping = "000000=FF54925b";
                 scanBackColor.BackgroundColor = Color.FromHex(successColor);
 
-                if (App._attendee != null)
+                if (App.ScanListener != null)
                 {
-                    App._attendee(attendee);
+                    App.ScanListener(attendee);
                 }
 
                 // Admitted is set to now on every check-in; FirstAdmitted keeps the first one when
@@ -1039,8 +1039,6 @@ namespace Fennorix.Pages
         /// </summary>
         public async Task DoManifestMode(string code)
         {
-            Action onSuccess = null, onError = null;
-
             Attendee dataAttendee = JsonConvert.DeserializeObject<Attendee>(code);
 
             Attendee attendee = new Attendee
@@ -1097,25 +1095,17 @@ namespace Fennorix.Pages
 
                     App.AudioPlayer.PlaySuccess();
 
-                    if (onSuccess == null)
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        onSuccess = async () =>
-                         {
-                             await DisplayAlert("", Tr["Fennorix_Scan_GuestAdded"], Tr["Fennorix_General_OK"]);
-                         };
-                    }
-                    Device.BeginInvokeOnMainThread(onSuccess);
+                        await DisplayAlert("", Tr["Fennorix_Scan_GuestAdded"], Tr["Fennorix_General_OK"]);
+                    });
                 }
                 catch
                 {
-                    if (onError == null)
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        onError = async () =>
-                        {
-                            await DisplayAlert(Tr["Fennorix_General_Error"], Tr["Fennorix_Scan_NFCNotAdded1"], Tr["Fennorix_General_OK"]);
-                        };
-                    }
-                    Device.BeginInvokeOnMainThread(onError);
+                        await DisplayAlert(Tr["Fennorix_General_Error"], Tr["Fennorix_Scan_NFCNotAdded1"], Tr["Fennorix_General_OK"]);
+                    });
                 }
             });
 

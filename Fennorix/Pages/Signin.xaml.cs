@@ -155,7 +155,7 @@ namespace Fennorix.Pages
 					NumberOfTapsRequired = 2
 				});
 
-			App.EventListPage = new EventListing(new Action(async () =>
+			App.EventListPage = new EventListing(async () =>
 				{
 					try
 					{
@@ -165,7 +165,7 @@ namespace Fennorix.Pages
 					{
 						await this.DisplayAlert("", Tr["Fennorix_UserManager_Error"], Tr["Fennorix_General_OK"]);
 					}
-				}));
+				});
 		}
 
 		public void ButtonCancelClicked(object sender, EventArgs e)
@@ -254,7 +254,7 @@ namespace Fennorix.Pages
 				{
 					int downloaded = App.Downloaded;
 					double total = Convert.ToDouble(App.DataContext.CurrentEvent.TotalData);
-					double prgressFloat = (double)downloaded / total;
+					double prgressFloat = downloaded / total;
 					double progressPercentege = Math.Round(prgressFloat * 100);
 
 					if (downloaded >= App.DataContext.CurrentEvent.TotalData)

@@ -205,8 +205,8 @@ namespace Fennorix.Pages.MenuPages
 
                     // Everything after the first space-separated word is ignored, and the new
                     // endpoint takes effect only after signing in again.
-                    App.Settings.SetValue("Endpoint", parts[1].ToString());
-                    ConsoleItems.Add("Endpoint changed to  " + parts[1].ToString());
+                    App.Settings.SetValue("Endpoint", parts[1]);
+                    ConsoleItems.Add("Endpoint changed to  " + parts[1]);
                     await DisplayAlert("Endpoint changed", "Please sign out and back in to use new endpoint", "OK");
 
                     break;
@@ -256,9 +256,9 @@ namespace Fennorix.Pages.MenuPages
                     }
                     else
                     {
-                        var wh = parts[1];
-                        App.Settings.SetValue("LocalWebhook", wh.Trim());
-                        ConsoleItems.Add("Webhook set to " + wh.Trim());
+                        var webhook = parts[1];
+                        App.Settings.SetValue("LocalWebhook", webhook.Trim());
+                        ConsoleItems.Add("Webhook set to " + webhook.Trim());
                     }
 
                     break;

@@ -91,7 +91,7 @@ namespace Fennorix.Pages.MenuPages
        // takes the single-scan branch.
        if ((App.Settings.IsEnabled("SelfCheckin") || App.Settings.IsEnabled("ContinuousScan")) && !isSignInBarcode)
        {
-         if (Device.RuntimePlatform == "Android") 
+         if (Device.RuntimePlatform == Device.Android) 
          {
            if (Device.Idiom == TargetIdiom.Tablet)
            {
@@ -209,8 +209,8 @@ namespace Fennorix.Pages.MenuPages
     /// </summary>
     public async void TestFire()
     {   
-        Action<Attendee> lisTest = new Action<Attendee>((a) => { App_GuestScanSuccess(this, a); });
-        await Task.Delay(3000); App.Scanned("3609GZ42YD4IZ0BB", lisTest);
+        Action<Attendee> listener = (a) => { App_GuestScanSuccess(this, a); };
+        await Task.Delay(3000); App.Scanned("3609GZ42YD4IZ0BB", listener);
     }
 
     /// <summary>
@@ -239,16 +239,16 @@ namespace Fennorix.Pages.MenuPages
     /// </summary>
     private void CameraView_OnDetected(object sender, OnDetectedEventArg e)
     { 
-        List<BarcodeResult> resultArray = e.BarcodeResults;
+        List<BarcodeResult> results = e.BarcodeResults;
 
         var str = String.Empty;
-        for (int i = 0; i < resultArray.Count; i++)
+        for (int i = 0; i < results.Count; i++)
         {
             str += string.Format("Type : {0}, Value : {1}{2}",
-                resultArray[i].BarcodeType, resultArray[i].DisplayValue, Environment.NewLine);
+                results[i].BarcodeType, results[i].DisplayValue, Environment.NewLine);
         }
  
-        Action<Attendee> lis = new Action<Attendee>((a) => { App_GuestScanSuccess(this, a); });
+        Action<Attendee> listener = (a) => { App_GuestScanSuccess(this, a); };
 
         // App.Scanned and navigation touch the UI, so they run on the main thread even though
         // detection events arrive from the camera.
@@ -258,11 +258,11 @@ namespace Fennorix.Pages.MenuPages
             // the result. Single-scan mode hands the value over and pops back right after.
             if((App.Settings.IsEnabled("SelfCheckin")) || (App.Settings.IsEnabled("ContinuousScan")))
             {
-                App.Scanned(resultArray[0].DisplayValue, lis);
+                App.Scanned(results[0].DisplayValue, listener);
             }
             else
             { 
-                App.Scanned(resultArray[0].DisplayValue);
+                App.Scanned(results[0].DisplayValue);
             }
 
             if(!App.Settings.IsEnabled("SelfCheckin") && !App.Settings.IsEnabled("ContinuousScan"))

@@ -18,13 +18,13 @@ namespace Fennorix.Pages.Slides
 
             // Separate recognizers are needed because each one matches a single direction; both
             // share one handler.
-            var swipeGR = new SwipeGestureRecognizer { Direction = SwipeDirection.Left };
-            swipeGR.Swiped += OnSwiped;
-            sl.GestureRecognizers.Add(swipeGR);
+            var swipeLeft = new SwipeGestureRecognizer { Direction = SwipeDirection.Left };
+            swipeLeft.Swiped += OnSwiped;
+            sl.GestureRecognizers.Add(swipeLeft);
 
-            var swipeGR2 = new SwipeGestureRecognizer { Direction = SwipeDirection.Right };
-            swipeGR2.Swiped += OnSwiped;
-            sl.GestureRecognizers.Add(swipeGR2);
+            var swipeRight = new SwipeGestureRecognizer { Direction = SwipeDirection.Right };
+            swipeRight.Swiped += OnSwiped;
+            sl.GestureRecognizers.Add(swipeRight);
         }
 
         private void OnSwiped(object sender, SwipedEventArgs e)

@@ -27,7 +27,7 @@ namespace Fennorix.Pages.Slides
             this.guestList = guestList;
 
             // As Signin does, hands the app the event list that Switch event shows; a picked event is downloaded here.
-            App.EventListPage = new EventListing(new Action(() => TaskUtilities.FireAndForgetSafeAsync(DownloadEvent(App.DataContext.CurrentEvent))));
+            App.EventListPage = new EventListing(() => TaskUtilities.FireAndForgetSafeAsync(DownloadEvent(App.DataContext.CurrentEvent)));
 
             TaskUtilities.FireAndForgetSafeAsync(StartDemo());
         }

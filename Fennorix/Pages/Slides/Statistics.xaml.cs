@@ -17,14 +17,14 @@ namespace Fennorix.Pages.Slides
             InitializeComponent ();
             // Lottie resolves the animation's image assets relative to this folder.
             animationView.ImageAssetsFolder = "Images";
-			SwipeGestureRecognizer swipeGestureRecognizer = new SwipeGestureRecognizer { Direction = SwipeDirection.Left };
-			swipeGestureRecognizer.Swiped += OnSwiped;
+			SwipeGestureRecognizer swipeLeft = new SwipeGestureRecognizer { Direction = SwipeDirection.Left };
+			swipeLeft.Swiped += OnSwiped;
 			// A SwipeGestureRecognizer matches a single direction, so each direction needs its own
 			// recognizer, both routed to OnSwiped.
-			sl.GestureRecognizers.Add(swipeGestureRecognizer);
-            SwipeGestureRecognizer swipeGestureRecognizer1 = new SwipeGestureRecognizer { Direction = SwipeDirection.Right };
-            swipeGestureRecognizer1.Swiped += OnSwiped;
-			sl.GestureRecognizers.Add(swipeGestureRecognizer1);
+			sl.GestureRecognizers.Add(swipeLeft);
+            SwipeGestureRecognizer swipeRight = new SwipeGestureRecognizer { Direction = SwipeDirection.Right };
+            swipeRight.Swiped += OnSwiped;
+			sl.GestureRecognizers.Add(swipeRight);
         }
          
         private void OnSwiped(object sender, SwipedEventArgs e)

@@ -15,9 +15,9 @@ namespace Fennorix.Pages.Slides
         // playback starts.
         animationView.ImageAssetsFolder = "Images";
 
-        var r = new SwipeGestureRecognizer{ Direction=SwipeDirection.Left};
-        r.Swiped += OnSwiped;
-        sl.GestureRecognizers.Add(r);
+        var swipeLeft = new SwipeGestureRecognizer{ Direction=SwipeDirection.Left};
+        swipeLeft.Swiped += OnSwiped;
+        sl.GestureRecognizers.Add(swipeLeft);
 
         // Runs without awaiting so the constructor returns immediately. The failure handler is
         // null.
