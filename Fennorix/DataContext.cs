@@ -288,7 +288,7 @@ namespace Fennorix
         /// </summary>
         public async Task CreateTally(string name)
         {
-            var tallyBarcodeType = new Tally()
+            var headerTally = new Tally()
             {
                 Id = Guid.NewGuid().ToString(),
                 Name = name,
@@ -296,7 +296,7 @@ namespace Fennorix
                 EventId = App.DataContext.CurrentEvent.Id
             };
 
-            await tallyTable.InsertAsync(tallyBarcodeType);
+            await tallyTable.InsertAsync(headerTally);
         }
 
         /// <summary>

@@ -112,8 +112,8 @@ namespace Fennorix
 
 		void SettingOnChanged (object sender, ToggledEventArgs e)
 		{
-			var checkBox = (Switch)sender;
-			var tag = checkBox.BindingContext as Tag;
+			var toggle = (Switch)sender;
+			var tag = toggle.BindingContext as Tag;
 			if (tag == null)
 				return;
 
